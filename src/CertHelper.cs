@@ -6,8 +6,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.Collections;
 using Org.BouncyCastle.X509;
 using Org.BouncyCastle.Asn1.X509;
-using iTextSharp.text.xml;
-using iTextSharp.text.io;
 using Org.BouncyCastle.Asn1.Icao;
 
 using System.Security.Cryptography.Pkcs;

@@ -1,11 +1,9 @@
 using System;
 using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
-using iTextSharp;
 using iTextSharp.text;
 using iTextSharp.text.pdf;
 using iTextSharp.text.pdf.parser;
-using iTextSharp.text.pdf.interfaces;
 using System.Runtime.InteropServices;
 
 namespace CaltaLio

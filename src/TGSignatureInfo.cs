@@ -652,7 +652,7 @@ namespace CaltaLio
             return rcList;
         }
 
-        public static int[] GetPageNums(int totalPageNum, string pages, int nCheckSignArea)
+        public static int[] GetPageNums(int totalPageNum, string pages, int nCheckSignArea = 0)
         {
             int[] pageNums = null;
             if (pages.Trim().CompareTo("0") == 0)

@@ -37,7 +37,7 @@ namespace CaltaLio
         /// <param name="value">新节点的数据内容</param>
         /// <param name="isXml"></param>
         /// <returns>生成的的新节点对象</returns>
-        public static XmlElement AddNode(XmlDocument xmldoc, string name, string value, bool isXml = false)
+        public static XmlElement AddNode(XmlDocument xmldoc, string name, string value = "", bool isXml = false)
         {
             XmlElement newElem = null;
             if (null != xmldoc)

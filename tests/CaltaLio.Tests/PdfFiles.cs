@@ -1,0 +1,142 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Text;
+
+namespace CaltaLio.Tests
+{
+    /// <summary>Writes small PDFs from object bodies, with a classic xref table or an xref stream.</summary>
+    internal static class PdfFiles
+    {
+        public static readonly Encoding Latin1 = Encoding.GetEncoding(28591);
+
+        public static string TempPath(string name)
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "caltalio-tests");
+            Directory.CreateDirectory(dir);
+            return Path.Combine(dir, Guid.NewGuid().ToString("N") + "_" + name);
+        }
+
+        /// <summary>Objects 1..n in order; object 1 is the catalog. With useXrefStream, objects listed in
+        /// inObjectStream go into one object stream and the xref is a stream.</summary>
+        public static byte[] Build(IList<string> objects, bool useXrefStream = false, ICollection<int> inObjectStream = null)
+        {
+            MemoryStream ms = new MemoryStream();
+            Write(ms, "%PDF-1.5\n%\xe2\xe3\xcf\xd3\n");
+            long[] offsets = new long[objects.Count + 3];
+            int stmNum = objects.Count + 1;
+            StringBuilder header = new StringBuilder(), body = new StringBuilder();
+            for (int i = 0; i < objects.Count; i++)
+            {
+                int num = i + 1;
+                if (useXrefStream && inObjectStream != null && inObjectStream.Contains(num))
+                {
+                    header.Append(num).Append(' ').Append(body.Length).Append(' ');
+                    body.Append(objects[i]).Append('\n');
+                    continue;
+                }
+                offsets[num] = ms.Position;
+                Write(ms, num + " 0 obj\n" + objects[i] + "\nendobj\n");
+            }
+            if (!useXrefStream)
+            {
+                long xref = ms.Position;
+                StringBuilder sb = new StringBuilder("xref\n0 " + (objects.Count + 1) + "\n0000000000 65535 f \n");
+                for (int i = 1; i <= objects.Count; i++) sb.Append(offsets[i].ToString("D10")).Append(" 00000 n \n");
+                sb.Append("trailer\n<< /Size " + (objects.Count + 1) + " /Root 1 0 R >>\nstartxref\n" + xref + "\n%%EOF\n");
+                Write(ms, sb.ToString());
+                return ms.ToArray();
+            }
+            bool hasStm = header.Length > 0;
+            if (hasStm)
+            {
+                byte[] data = Deflate(Latin1.GetBytes(header.ToString() + body));
+                offsets[stmNum] = ms.Position;
+                Write(ms, stmNum + " 0 obj\n<< /Type /ObjStm /N " + inObjectStream.Count + " /First " + header.Length + " /Filter /FlateDecode /Length " + data.Length + " >>\nstream\n");
+                ms.Write(data, 0, data.Length);
+                Write(ms, "\nendstream\nendobj\n");
+            }
+            int xrefNum = stmNum + 1;
+            offsets[xrefNum] = ms.Position;
+            MemoryStream rows = new MemoryStream();
+            for (int num = 0; num <= xrefNum; num++)
+            {
+                bool compressed = inObjectStream != null && inObjectStream.Contains(num);
+                int index = 0;
+                if (compressed) foreach (int n in inObjectStream) { if (n == num) break; index++; }
+                int type = num == 0 || (num == stmNum && !hasStm) ? 0 : compressed ? 2 : 1;
+                long field2 = compressed ? stmNum : offsets[num];
+                rows.WriteByte((byte)type);
+                for (int s = 24; s >= 0; s -= 8) rows.WriteByte((byte)(field2 >> s));
+                rows.WriteByte((byte)(compressed ? index : 0));
+            }
+            byte[] xdata = Deflate(rows.ToArray());
+            Write(ms, xrefNum + " 0 obj\n<< /Type /XRef /Size " + (xrefNum + 1) + " /W [1 4 1] /Root 1 0 R /Filter /FlateDecode /Length " + xdata.Length + " >>\nstream\n");
+            ms.Write(xdata, 0, xdata.Length);
+            Write(ms, "\nendstream\nendobj\nstartxref\n" + offsets[xrefNum] + "\n%%EOF\n");
+            return ms.ToArray();
+        }
+
+        /// <summary>Appends an incremental update that replaces or adds the given objects.</summary>
+        public static byte[] AppendUpdate(byte[] pdf, IDictionary<int, string> objects, int size)
+        {
+            string text = Latin1.GetString(pdf);
+            int sx = text.LastIndexOf("startxref");
+            long prev = long.Parse(text.Substring(sx + 9).Trim().Split('\n')[0].Trim());
+            MemoryStream ms = new MemoryStream();
+            ms.Write(pdf, 0, pdf.Length);
+            Dictionary<int, long> offsets = new Dictionary<int, long>();
+            foreach (KeyValuePair<int, string> o in objects)
+            {
+                offsets[o.Key] = ms.Position;
+                Write(ms, o.Key + " 0 obj\n" + o.Value + "\nendobj\n");
+            }
+            long xref = ms.Position;
+            StringBuilder sb = new StringBuilder("xref\n");
+            foreach (KeyValuePair<int, long> o in offsets) sb.Append(o.Key + " 1\n" + o.Value.ToString("D10") + " 00000 n \n");
+            sb.Append("trailer\n<< /Size " + size + " /Root 1 0 R /Prev " + prev + " >>\nstartxref\n" + xref + "\n%%EOF\n");
+            Write(ms, sb.ToString());
+            return ms.ToArray();
+        }
+
+        /// <summary>A catalog, a page tree and one page per content; other objects follow from number 3 + pages.</summary>
+        public static List<string> Pages(params string[] contents)
+        {
+            List<string> objs = new List<string> { "<< /Type /Catalog /Pages 2 0 R >>" };
+            StringBuilder kids = new StringBuilder();
+            for (int i = 0; i < contents.Length; i++) kids.Append(3 + 2 * i).Append(" 0 R ");
+            objs.Add("<< /Type /Pages /Kids [" + kids + "] /Count " + contents.Length + " /MediaBox [0 0 595 842] >>");
+            for (int i = 0; i < contents.Length; i++)
+            {
+                objs.Add("<< /Type /Page /Parent 2 0 R /Contents " + (4 + 2 * i) + " 0 R /Resources << /Font << /F1 << /Type /Font /Subtype /Type1 /BaseFont /Helvetica >> >> >> >>");
+                objs.Add("<< /Length " + contents[i].Length + " >>\nstream\n" + contents[i] + "\nendstream");
+            }
+            return objs;
+        }
+
+        public static string Save(byte[] pdf, string name)
+        {
+            string path = TempPath(name);
+            File.WriteAllBytes(path, pdf);
+            return path;
+        }
+
+        private static void Write(Stream s, string text)
+        {
+            byte[] b = Latin1.GetBytes(text);
+            s.Write(b, 0, b.Length);
+        }
+
+        private static byte[] Deflate(byte[] data)
+        {
+            MemoryStream ms = new MemoryStream();
+            ms.WriteByte(0x78); ms.WriteByte(0x9C);
+            using (DeflateStream ds = new DeflateStream(ms, CompressionMode.Compress, true)) ds.Write(data, 0, data.Length);
+            uint a = 1, b = 0;
+            foreach (byte x in data) { a = (a + x) % 65521; b = (b + a) % 65521; }
+            ms.WriteByte((byte)(b >> 8)); ms.WriteByte((byte)b); ms.WriteByte((byte)(a >> 8)); ms.WriteByte((byte)a);
+            return ms.ToArray();
+        }
+    }
+}
