@@ -38,6 +38,8 @@ namespace iTextSharp.text.pdf
         public const int FLAGS_PRINT = 4, FLAGS_LOCKED = 128;
 
         public int Flags { set { Put(PdfName.F, new PdfNumber(value)); } }
+        /// <summary>The reference the annotation is written at, once it has one.</summary>
+        public PdfIndirectReference IndirectReference { get; set; }
     }
 
     public partial class PdfFormField : PdfAnnotation
