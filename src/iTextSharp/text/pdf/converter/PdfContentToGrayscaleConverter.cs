@@ -30,7 +30,7 @@ namespace iTextSharp.text.pdf.converter
         /// 原内容中填充[0]与描边[1]颜色空间的分量数（1灰、3 RGB、4 CMYK、0其他），随q/Q保存与恢复
         /// </summary>
         private int[] space = { 1, 1 };
-        private readonly Stack<int[]> saved = new Stack<int[]>();
+        private Stack<int[]> saved = new Stack<int[]>();
 
         public PdfContentToGrayscaleConverter()
         {
@@ -84,7 +84,7 @@ namespace iTextSharp.text.pdf.converter
         }
 
         /// <summary>
-        /// 逐个操作符解析内容并交给其处理函数，再写回操作数与操作符
+        /// 逐个操作符解析内容并交给其处理函数；未改动的操作原样复制，改动的写出新的操作数与操作符
         /// </summary>
         private byte[] Rewrite(byte[] content)
         {
@@ -92,6 +92,7 @@ namespace iTextSharp.text.pdf.converter
             MemoryStream os = new MemoryStream();
             List<PdfObject> operands = new List<PdfObject>();
             PdfObject obj;
+            int start = 0;
             while ((obj = p.ReadObject()) != null)
             {
                 PdfLiteral oper = obj as PdfLiteral;
@@ -103,23 +104,29 @@ namespace iTextSharp.text.pdf.converter
                 if (oper.ToString() == "BI")
                 {
                     InlineImage(p, content, os);
-                    operands.Clear();
-                    continue;
                 }
-                PdfContentOperatorHandler handler;
-                List<PdfObject> result = handlers.TryGetValue(oper.ToString(), out handler) ? handler(oper, operands) : Keep(oper, operands);
-                for (int i = 0; i < result.Count; i++)
+                else
                 {
-                    result[i].ToPdf(null, os);
-                    os.WriteByte((byte)(i == result.Count - 1 ? '\n' : ' '));
+                    PdfContentOperatorHandler handler;
+                    List<PdfObject> result = handlers.TryGetValue(oper.ToString(), out handler) ? handler(oper, operands) : Keep(oper, operands);
+                    if (ReferenceEquals(result, operands))
+                    {
+                        os.Write(content, start, p.Pos - start);
+                    }
+                    else
+                    {
+                        foreach (PdfObject o in result)
+                        {
+                            o.ToPdf(null, os);
+                            os.WriteByte((byte)' ');
+                        }
+                    }
+                    os.WriteByte((byte)'\n');
                 }
                 operands = new List<PdfObject>();
+                start = p.Pos;
             }
-            foreach (PdfObject o in operands)
-            {
-                o.ToPdf(null, os);
-                os.WriteByte((byte)' ');
-            }
+            os.Write(content, start, content.Length - start);
             return os.ToArray();
         }
 
@@ -130,12 +137,12 @@ namespace iTextSharp.text.pdf.converter
         }
 
         /// <summary>
-        /// 颜色操作符：n个分量（1灰、3 RGB、4 CMYK）换成一个灰度值；newOper为null时保留原操作符（sc/scn）
+        /// 颜色操作符：RGB（n=3）、CMYK（n=4）的分量换成一个灰度值；newOper为null时保留原操作符（sc/scn）
         /// </summary>
         private List<PdfObject> ToGray(PdfLiteral oper, List<PdfObject> operands, int n, int stroke, string newOper)
         {
             if (newOper != null) space[stroke] = n;
-            if (n < 1 || operands.Count < n) return Keep(oper, operands);
+            if ((n != 3 && n != 4) || operands.Count < n) return Keep(oper, operands);
             double[] v = new double[4];
             for (int i = 0; i < n; i++)
             {
@@ -195,7 +202,6 @@ namespace iTextSharp.text.pdf.converter
         /// </summary>
         private static double Gray(double c0, double c1, double c2, double c3, int n)
         {
-            if (n == 1) return c0;
             if (n == 4)
             {
                 c0 = 1 - Math.Min(1, c0 + c3);
@@ -211,9 +217,9 @@ namespace iTextSharp.text.pdf.converter
         private static byte[] GraySamples(byte[] s, int n, bool invert)
         {
             byte[] g = new byte[s.Length / n];
+            double[] v = new double[4];
             for (int i = 0, p = 0; i < g.Length; i++, p += n)
             {
-                double[] v = new double[4];
                 for (int k = 0; k < n; k++) v[k] = (invert ? 255 - s[p + k] : s[p + k]) / 255.0;
                 g[i] = (byte)Math.Round(255 * Gray(v[0], v[1], v[2], v[3], n));
             }
@@ -242,10 +248,13 @@ namespace iTextSharp.text.pdf.converter
             if (x == null || !converted.Add(x)) return;
             if (PdfName.FORM.Equals(x.GetAsName(PdfName.SUBTYPE)))
             {
-                // 表单继承调用处的图形状态
-                saved.Push((int[])space.Clone());
+                // 表单继承调用处的图形状态，其q/Q只在表单内成对
+                int[] outerSpace = (int[])space.Clone();
+                Stack<int[]> outerSaved = saved;
+                saved = new Stack<int[]>();
                 ConvertContent(x, PdfFilters.Decode(x.GetRawBytes(), x), x.GetAsDict(PdfName.RESOURCES));
-                space = saved.Pop();
+                saved = outerSaved;
+                space = outerSpace;
             }
             else if (PdfName.IMAGE.Equals(x.GetAsName(PdfName.SUBTYPE)))
             {
@@ -268,10 +277,11 @@ namespace iTextSharp.text.pdf.converter
             PdfNumber bpc = image.GetAsNumber(PdfName.BITSPERCOMPONENT);
             PdfArray decode = image.GetAsArray(PdfName.DECODE);
             byte[] samples;
+            int sampleComps = n;
             if (PdfName.DCTDECODE.Equals(filter))
             {
                 samples = DecodeJpeg(image.GetRawBytes());
-                n = 3;
+                sampleComps = 3;
             }
             else if ((f == null || PdfName.FLATEDECODE.Equals(filter)) && bpc != null && bpc.IntValue == 8)
             {
@@ -282,7 +292,20 @@ namespace iTextSharp.text.pdf.converter
                 return;
             }
             bool invert = !PdfName.DCTDECODE.Equals(filter) && decode != null && decode.Size > 1 && decode.AsFloats()[0] > decode.AsFloats()[1];
-            image.SetData(GraySamples(samples, n, invert), true);
+            image.SetData(GraySamples(samples, sampleComps, invert), true);
+            PdfArray mask = image.GetAsArray(PdfName.MASK);
+            if (mask != null && mask.Size == 2 * n)
+            {
+                // 色键遮罩的颜色范围改为灰度范围
+                byte[] ends = new byte[2 * n];
+                for (int i = 0; i < n; i++)
+                {
+                    ends[i] = (byte)mask.GetAsNumber(2 * i).IntValue;
+                    ends[n + i] = (byte)mask.GetAsNumber(2 * i + 1).IntValue;
+                }
+                byte[] g = GraySamples(ends, n, invert);
+                image.Put(PdfName.MASK, new PdfArray(new int[] { Math.Min(g[0], g[1]), Math.Max(g[0], g[1]) }));
+            }
             image.Put(PdfName.COLORSPACE, PdfName.DEVICEGRAY);
             image.Put(PdfName.BITSPERCOMPONENT, new PdfNumber(8));
             image.Remove(PdfName.DECODE);
