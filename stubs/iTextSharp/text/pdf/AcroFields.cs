@@ -274,7 +274,20 @@ namespace iTextSharp.text.pdf
 {
     public partial class AcroFields
     {
-        /// <summary>The signature of a signed field, read for verifying; null when the field holds none.</summary>
-        public security.PdfPKCS7 VerifySignature(string name) { throw new System.NotImplementedException(); }
+        /// <summary>The signature of a signed field, read for verifying, with the digest of the byte
+        /// ranges it signs; null when the field holds none.</summary>
+        public security.PdfPKCS7 VerifySignature(string name)
+        {
+            PdfDictionary v = GetSignatureDictionary(name);
+            if (v == null) return null;
+            security.PdfPKCS7 pk = new security.PdfPKCS7(v.GetAsString(PdfName.CONTENTS).GetOriginalBytes(), v.GetAsName(PdfName.SUBFILTER));
+            PdfString reason = v.GetAsString(PdfName.REASON), date = v.GetAsString(PdfName.M);
+            pk.SetSignatureDictionaryInfo(reason == null ? null : reason.ToUnicodeString(), date == null ? System.DateTime.MinValue : PdfDate.Decode(date.ToUnicodeString()));
+            PdfArray br = v.GetAsArray(PdfName.BYTERANGE);
+            long[] ranges = new long[br == null ? 0 : br.Size];
+            for (int i = 0; i < ranges.Length; i++) ranges[i] = br.GetAsNumber(i).LongValue;
+            pk.UpdateRanges(reader.SourceBytes, ranges);
+            return pk;
+        }
     }
 }

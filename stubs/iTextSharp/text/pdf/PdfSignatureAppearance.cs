@@ -76,5 +76,31 @@ namespace iTextSharp.text.pdf
             string z = off == TimeSpan.Zero ? "Z" : (off < TimeSpan.Zero ? "-" : "+") + Math.Abs(off.Hours).ToString("00") + "'" + Math.Abs(off.Minutes).ToString("00") + "'";
             return "D:" + d.ToString("yyyyMMddHHmmss") + z;
         }
+
+        /// <summary>The local time of a PDF date (D:YYYYMMDDHHmmSSOHH'mm', trailing parts optional);
+        /// DateTime.MinValue when it cannot be read.</summary>
+        public static DateTime Decode(string s)
+        {
+            try
+            {
+                if (s.StartsWith("D:")) s = s.Substring(2);
+                int[] f = { 0, 1, 1, 0, 0, 0 };
+                int[] widths = { 4, 2, 2, 2, 2, 2 };
+                int pos = 0;
+                for (int i = 0; i < 6 && pos + widths[i] <= s.Length && char.IsDigit(s[pos]); pos += widths[i], i++)
+                    f[i] = int.Parse(s.Substring(pos, widths[i]));
+                DateTime d = new DateTime(f[0], f[1], f[2], f[3], f[4], f[5]);
+                if (pos >= s.Length) return d;
+                if (s[pos] == 'Z') return DateTime.SpecifyKind(d, DateTimeKind.Utc).ToLocalTime();
+                int sign = s[pos] == '-' ? -1 : 1;
+                string[] off = s.Substring(pos + 1).Split('\'');
+                TimeSpan offset = new TimeSpan(int.Parse(off[0]), off.Length > 1 && off[1].Length > 0 ? int.Parse(off[1]) : 0, 0);
+                return DateTime.SpecifyKind(d - TimeSpan.FromTicks(sign * offset.Ticks), DateTimeKind.Utc).ToLocalTime();
+            }
+            catch (Exception)
+            {
+                return DateTime.MinValue;
+            }
+        }
     }
 }
