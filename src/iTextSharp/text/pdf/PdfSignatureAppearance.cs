@@ -13,11 +13,12 @@ namespace iTextSharp.text.pdf
         public PdfIndirectReference RefSig { get; set; }
 
         /// <summary>
-        /// 重置外观模板，使下一次GetAppearance按当前印章重新生成
+        /// 重置外观模板，使下一次GetAppearance按当前印章重新生成；
+        /// isReset为false时生成的模板只给其他印章域用，为true时恢复为签名域自身的外观
         /// </summary>
         public void ResetPdfTemplate(bool isReset)
         {
-            throw new System.NotImplementedException();
+            ForgetAppearance(isReset);
         }
     }
 }
