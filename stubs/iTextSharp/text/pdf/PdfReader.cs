@@ -71,6 +71,7 @@ namespace iTextSharp.text.pdf
             try
             {
                 ReadXref();
+                if (trailer.Contains(PdfName.ENCRYPT)) ReadDecryption();
                 catalog = trailer.GetAsDict(PdfName.ROOT);
                 if (catalog == null) throw new InvalidPdfException("The document has no catalog object.");
             }
@@ -78,10 +79,10 @@ namespace iTextSharp.text.pdf
             catch (Exception)
             {
                 RebuildXref();
+                if (trailer.Contains(PdfName.ENCRYPT)) ReadDecryption();
                 catalog = trailer.GetAsDict(PdfName.ROOT);
                 if (catalog == null) throw new InvalidPdfException("The document has no catalog object (meaning: it's an invalid PDF).");
             }
-            if (trailer.Contains(PdfName.ENCRYPT)) ReadDecryption();
             ReadPages();
         }
 
@@ -340,7 +341,7 @@ namespace iTextSharp.text.pdf
                         RebuildXref();
                         return GetPdfObject(idx);
                     }
-                    if (!(o is PRStream)) DecryptObject(o, num, gen);
+                    DecryptObject(o, num, gen);
                 }
                 else
                 {
