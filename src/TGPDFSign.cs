@@ -1528,7 +1528,10 @@ namespace CaltaLio
                 xmlDoc.XmlResolver = null;
                 xmlDoc.LoadXml(wmInfo);
                 CaltaLio.seal.SES_WaterMark waterMarkObj = new CaltaLio.seal.SES_WaterMark();
-                waterMarkObj.LoadByXML(xmlDoc.DocumentElement);
+                if (!waterMarkObj.LoadByXML(xmlDoc.DocumentElement))
+                {
+                    TGErrorMsg.ThrowErrMsg(TGErrorMsg.TG_READ_WATERMARK_ERR);
+                }
                 System.Drawing.Image sealImage = new System.Drawing.Bitmap(waterMarkObj.Width, waterMarkObj.Height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
 
                 //add water mark to back pic

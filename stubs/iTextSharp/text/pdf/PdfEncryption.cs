@@ -67,6 +67,42 @@ namespace iTextSharp.text.pdf
             uValue = ComputeU(key);
         }
 
+        /// <summary>The /ID a new encryption is made for (the first string keeps the reader's, if it had one).</summary>
+        internal PdfArray FileId;
+
+        /// <summary>For PdfEncryptor: new keys for a document read by reader, with a new /ID.</summary>
+        internal static PdfEncryption ForNewPasswords(PdfReader reader, byte[] user, byte[] owner, int permissions, bool strength)
+        {
+            PdfArray old = reader.Trailer.GetAsArray(PdfName.ID);
+            PdfString first = old != null && old.Size > 0 ? old.GetAsString(0) : null;
+            byte[] id0 = first == null ? RandomBytes(16) : first.GetOriginalBytes();
+            PdfEncryption e = new PdfEncryption(id0, user, owner, permissions, strength);
+            e.FileId = new PdfArray(new PdfString(id0, true));
+            e.FileId.Add(new PdfString(RandomBytes(16), true));
+            return e;
+        }
+
+        /// <summary>The /Encrypt dictionary of new keys.</summary>
+        internal PdfDictionary GetEncryptionDictionary()
+        {
+            PdfDictionary d = new PdfDictionary();
+            d.Put(PdfName.FILTER, PdfName.STANDARD);
+            d.Put(PdfName.V, new PdfNumber(revision == 2 ? 1 : 2));
+            d.Put(PdfName.R, new PdfNumber(revision));
+            d.Put(PdfName.LENGTH, new PdfNumber(keyLength * 8));
+            d.Put(PdfName.O, new PdfString(oValue, true));
+            d.Put(PdfName.U, new PdfString(uValue, true));
+            d.Put(PdfName.P, new PdfNumber(permissions));
+            return d;
+        }
+
+        /// <summary>False for objects written in clear: xref streams, and /Metadata streams when /EncryptMetadata is false.</summary>
+        internal bool Encrypts(PdfObject obj)
+        {
+            PdfObject type = obj is PdfStream ? ((PdfStream)obj).Get(PdfName.TYPE) : null;
+            return !PdfName.XREF.Equals(type) && (encryptMetadata || !PdfName.METADATA.Equals(type));
+        }
+
         private static int Num(PdfDictionary d, PdfName k, int dflt)
         {
             PdfNumber n = d.GetAsNumber(k);

@@ -201,9 +201,19 @@ namespace iTextSharp.text.pdf
             pending.Clear();
             PdfObject enc = reader.Trailer.Get(PdfName.ENCRYPT);
             if (enc is PdfIndirectReference) encryptNumber = ((PdfIndirectReference)enc).Number;
+            int oldEncrypt = -1;
+            bool newKeys = crypto != null && crypto != reader.Decryption;
+            if (newKeys)   // PdfEncryptor: a new /Encrypt replaces the reader's
+            {
+                oldEncrypt = encryptNumber;
+                PdfIndirectReference er = PdfIndirectReference;
+                encryptNumber = er.Number;
+                AddToBody(crypto.GetEncryptionDictionary(), er);
+                enc = er;
+            }
             foreach (int num in reader.ObjectNumbers)
             {
-                if (append && !Changed.Contains(num)) continue;
+                if ((append && !Changed.Contains(num)) || num == oldEncrypt) continue;
                 PdfObject o = reader.GetPdfObject(num);
                 if (o == null) continue;
                 PdfName type = o is PdfDictionary ? ((PdfDictionary)o).GetAsName(PdfName.TYPE) : null;
@@ -214,6 +224,11 @@ namespace iTextSharp.text.pdf
             PdfDictionary trailer = new PdfDictionary();
             foreach (PdfName k in new[] { PdfName.ROOT, PdfName.INFO, PdfName.ID, PdfName.ENCRYPT })
                 if (reader.Trailer.Get(k) != null) trailer.Put(k, reader.Trailer.Get(k));
+            if (newKeys)
+            {
+                trailer.Put(PdfName.ENCRYPT, enc);
+                trailer.Put(PdfName.ID, crypto.FileId);
+            }
             WriteXrefAndTrailer(trailer, append ? reader.LastXref : -1);
         }
     }

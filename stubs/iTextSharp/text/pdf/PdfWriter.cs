@@ -47,6 +47,7 @@ namespace iTextSharp.text.pdf
         {
             this.os = os;
             nextNumber = reader.XrefSize;
+            crypto = reader.Decryption;
             if (append) body.Write(reader.SourceBytes, 0, reader.SourceBytes.Length);
             else WriteHeader();
         }
@@ -80,7 +81,7 @@ namespace iTextSharp.text.pdf
         {
             offsets[r.Number] = body.Position;
             PdfObject.WriteAscii(body, r.Number + " " + r.Generation + " obj\n");
-            PdfOutput output = crypto == null || r.Number == encryptNumber ? null
+            PdfOutput output = crypto == null || r.Number == encryptNumber || !crypto.Encrypts(obj) ? null
                 : new PdfOutput { Crypto = crypto, Number = r.Number, Generation = r.Generation };
             obj.ToPdf(output, body);
             PdfObject.WriteAscii(body, "\nendobj\n");
