@@ -54,7 +54,7 @@ namespace iTextSharp.text.pdf
 
         /// <summary>New keys for writing: revision 3, RC4 with a 128 bit key when strength is true, else revision 2,
         /// RC4 40 bit. An empty owner password is replaced by a random one.</summary>
-        public PdfEncryption(byte[] id, byte[] user, byte[] owner, int permissions, bool strength)
+        private PdfEncryption(byte[] id, byte[] user, byte[] owner, int permissions, bool strength)
         {
             revision = strength ? 3 : 2;
             keyLength = strength ? 16 : 5;
