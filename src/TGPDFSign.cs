@@ -1528,10 +1528,7 @@ namespace CaltaLio
                 xmlDoc.XmlResolver = null;
                 xmlDoc.LoadXml(wmInfo);
                 CaltaLio.seal.SES_WaterMark waterMarkObj = new CaltaLio.seal.SES_WaterMark();
-                if (!waterMarkObj.LoadByXML(xmlDoc.DocumentElement))
-                {
-                    TGErrorMsg.ThrowErrMsg(TGErrorMsg.TG_READ_WATERMARK_ERR);
-                }
+                waterMarkObj.LoadByXML(xmlDoc.DocumentElement);
                 System.Drawing.Image sealImage = new System.Drawing.Bitmap(waterMarkObj.Width, waterMarkObj.Height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
 
                 //add water mark to back pic

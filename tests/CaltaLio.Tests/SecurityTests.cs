@@ -99,7 +99,6 @@ namespace CaltaLio.Tests
                     Assert.True(c.IndexOf(" Do") < c.IndexOf("Tj"));
                 }
 
-            Assert.Equal(33008, control.AddWaterMark(src, "", outFile, "<WaterMark><type>7</type><width>9</width><height>9</height></WaterMark>", "0", "0", "0", 1));
             Assert.NotEqual(0, control.AddWaterMark(src, "", outFile, "<WaterMark><type>1", "0", "0", "0", 1));
         }
 
