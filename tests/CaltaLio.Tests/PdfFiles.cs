@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.IO.Compression;
 using System.Text;
 
 namespace CaltaLio.Tests
@@ -51,7 +50,7 @@ namespace CaltaLio.Tests
             bool hasStm = header.Length > 0;
             if (hasStm)
             {
-                byte[] data = Deflate(Latin1.GetBytes(header.ToString() + body));
+                byte[] data = iTextSharp.text.pdf.PdfFilters.FlateEncode(Latin1.GetBytes(header.ToString() + body));
                 offsets[stmNum] = ms.Position;
                 Write(ms, stmNum + " 0 obj\n<< /Type /ObjStm /N " + inObjectStream.Count + " /First " + header.Length + " /Filter /FlateDecode /Length " + data.Length + " >>\nstream\n");
                 ms.Write(data, 0, data.Length);
@@ -71,7 +70,7 @@ namespace CaltaLio.Tests
                 for (int s = 24; s >= 0; s -= 8) rows.WriteByte((byte)(field2 >> s));
                 rows.WriteByte((byte)(compressed ? index : 0));
             }
-            byte[] xdata = Deflate(rows.ToArray());
+            byte[] xdata = iTextSharp.text.pdf.PdfFilters.FlateEncode(rows.ToArray());
             Write(ms, xrefNum + " 0 obj\n<< /Type /XRef /Size " + (xrefNum + 1) + " /W [1 4 1] /Root 1 0 R /Filter /FlateDecode /Length " + xdata.Length + " >>\nstream\n");
             ms.Write(xdata, 0, xdata.Length);
             Write(ms, "\nendstream\nendobj\nstartxref\n" + offsets[xrefNum] + "\n%%EOF\n");
@@ -126,17 +125,6 @@ namespace CaltaLio.Tests
         {
             byte[] b = Latin1.GetBytes(text);
             s.Write(b, 0, b.Length);
-        }
-
-        private static byte[] Deflate(byte[] data)
-        {
-            MemoryStream ms = new MemoryStream();
-            ms.WriteByte(0x78); ms.WriteByte(0x9C);
-            using (DeflateStream ds = new DeflateStream(ms, CompressionMode.Compress, true)) ds.Write(data, 0, data.Length);
-            uint a = 1, b = 0;
-            foreach (byte x in data) { a = (a + x) % 65521; b = (b + a) % 65521; }
-            ms.WriteByte((byte)(b >> 8)); ms.WriteByte((byte)b); ms.WriteByte((byte)(a >> 8)); ms.WriteByte((byte)a);
-            return ms.ToArray();
         }
     }
 }
