@@ -24,6 +24,7 @@ namespace CaltaLio.Tests
                     Names = "Signature1 Signature1_R_QF_2 Signature1_R_QF_3", Pos = "251.2 693.2" },
                 new { Extra = "<isRealSign>1</isRealSign>", Item = Item(3, "0", 0, 400), Names = "Signature1 Signature1_R_QF_2 Signature1_R_QF_3", Pos = "559.8 351.2" },
                 new { Extra = "", Item = Item(4, "1,150,650|3,400,200", 0, 0), Names = "Signature1 Signature1_RMUL_1_QF_3", Pos = "101.2 601.2" },
+                new { Extra = "", Item = Item(4, "", 0, 0, "<keyWord>Page 3</keyWord>"), Names = "Signature1", Pos = "61.23 677.33" },
             };
             foreach (var c in cases)
             {

@@ -39,6 +39,10 @@ namespace CaltaLio.Tests
             Assert.Equal("测试专用章", All(xml, "sealName")[0]);
             Assert.Equal("1 3 3 3 1", string.Join(" ", All(xml, "signType")));
 
+            string picture = All(control.GetPDFSignInfo(second, "", -1, 0, 0), "sealDataB64")[0];
+            using (var image = System.Drawing.Image.FromStream(new MemoryStream(Convert.FromBase64String(picture))))
+                Assert.Equal(120, image.Width);
+
             string xref = All(xml, "xrefId")[4];
             Assert.Equal(new[] { "Signature2" }, All(control.GetPDFSignInfo(second, "", int.Parse(xref), 0, 0), "name"));
             Assert.Equal(new[] { "33003" }, All(control.GetPDFSignInfo(Signed.Value[0], "", 0, 0, 0), "errorCode"));
