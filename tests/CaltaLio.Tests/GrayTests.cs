@@ -95,11 +95,10 @@ namespace CaltaLio.Tests
                     Assert.InRange(two.GetPixel(250, 250).R, 138, 144);
                 }
 
-                // a document that cannot be opened with the given password
-                string text = PdfFiles.Latin1.GetString(pdf).Replace("/Root 1 0 R >>", "/Root 1 0 R /Encrypt << /Filter /Standard /V 1 /R 2 /O <"
-                    + new string('A', 64) + "> /U <" + new string('B', 64) + "> /P -4 >> /ID [<01020304><01020304>] >>");
-                File.WriteAllBytes("locked.pdf", PdfFiles.Latin1.GetBytes(text));
+                // encrypted: the stamper needs the owner password
+                Assert.Equal(0, new TGPDFSign().ChangePdfPassword("colour.pdf", "", "locked.pdf", "user", "owner", 2052));
                 Assert.Equal(33030, new TGPDFSign().ConvertToPDF("locked.pdf", "locked-gray.pdf", 5, "wrong"));
+                Assert.Equal(0, new TGPDFSign().ConvertToPDF("locked.pdf", "locked-gray.pdf", 5, "owner"));
             });
         }
 
