@@ -35,7 +35,7 @@ namespace CaltaLio.Tests
             Assert.Equal(new[] { "Signature1_RMUL_0", "Signature1_RMUL_0", "Signature1_RMUL_0" }, All(xml, "realSignName").Where(n => n != "").ToArray());
             Assert.Equal(new[] { "1", "1" }, All(xml, "verify"));
             Assert.Equal(new[] { "张三", "张三" }, All(xml, "certcn"));
-            Assert.Equal(RsaCert.SerialNumber.ToString(16).ToUpper(), All(xml, "certsn")[0]);
+            Assert.Equal(BitConverter.ToString(RsaCert.SerialNumber.ToByteArrayUnsigned()).Replace("-", ""), All(xml, "certsn")[0]);
             Assert.Equal("测试专用章", All(xml, "sealName")[0]);
             Assert.Equal("1 3 3 3 1", string.Join(" ", All(xml, "signType")));
 
