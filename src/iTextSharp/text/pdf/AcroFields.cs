@@ -17,13 +17,7 @@ namespace iTextSharp.text.pdf
             CheckCoveredEntire = 1,
             CheckCoveredRevision = 2,
         }
-    }
-}
 
-namespace iTextSharp.text.pdf
-{
-    public partial class AcroFields
-    {
         /// <summary>
         /// 签名是否覆盖文档：
         /// NoCheckCover 只判断是否为最后一个签名（后面没有其他签名）；

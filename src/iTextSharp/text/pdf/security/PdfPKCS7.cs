@@ -21,13 +21,7 @@ namespace iTextSharp.text.pdf.security
             public byte[] signedValue;
             public string tgsVerifyEx;
         }
-    }
-}
 
-namespace iTextSharp.text.pdf.security
-{
-    public partial class PdfPKCS7
-    {
         private bool isSES_Signature;
         private byte[] sesSignature;
 
