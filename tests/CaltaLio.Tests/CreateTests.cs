@@ -60,56 +60,42 @@ namespace CaltaLio.Tests
         [Fact]
         public void ConvertToPDFMakesPagesFromPicturesAndTifFrames()
         {
-            string dir = Path.GetDirectoryName(PdfFiles.TempPath("x"));
-            string old = Environment.CurrentDirectory;
-            Environment.CurrentDirectory = dir;
-            try
+            PdfFiles.InTempFolder(dir =>
             {
-                TGPDFSign control = new TGPDFSign();
-                string png = Path.GetFileName(Picture("c.png", 120, 80, Color.Blue)), jpg = Path.GetFileName(Picture("d.jpg", 60, 40, Color.Yellow));
-                string tif = Guid.NewGuid().ToString("N") + ".tif";
-                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "two-frames.tif"), tif);
-                Assert.Equal(0, control.ConvertToPDF(png, "png.pdf", 0, ""));
-                Assert.Equal(120f, new PdfReader("png.pdf").GetPageSize(1).Width);
-                Assert.Equal(0, control.ConvertToPDF(jpg, "jpg.pdf", 4, ""));
-                PdfReader jpgReader = new PdfReader("jpg.pdf");
-                Assert.Equal(40f, jpgReader.GetPageSize(1).Height);
-                Assert.Contains("/DCTDecode", PdfFiles.Latin1.GetString(File.ReadAllBytes("jpg.pdf")));
-                Assert.Equal(0, control.ConvertToPDF(tif, "tif.pdf", 0, ""));
-                Assert.Equal(2, new PdfReader("tif.pdf").NumberOfPages);
-                Assert.Equal(10043, control.ConvertToPDF("missing.png", "m.pdf", 0, ""));
-                File.WriteAllText("notes.txt", "x");
-                Assert.Equal(33029, control.ConvertToPDF("notes.txt", "n.pdf", 0, ""));
-            }
-            finally
-            {
-                Environment.CurrentDirectory = old;
-            }
+            TGPDFSign control = new TGPDFSign();
+            string png = Path.GetFileName(Picture("c.png", 120, 80, Color.Blue)), jpg = Path.GetFileName(Picture("d.jpg", 60, 40, Color.Yellow));
+            string tif = Guid.NewGuid().ToString("N") + ".tif";
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "two-frames.tif"), tif);
+            Assert.Equal(0, control.ConvertToPDF(png, "png.pdf", 0, ""));
+            Assert.Equal(120f, new PdfReader("png.pdf").GetPageSize(1).Width);
+            Assert.Equal(0, control.ConvertToPDF(jpg, "jpg.pdf", 4, ""));
+            PdfReader jpgReader = new PdfReader("jpg.pdf");
+            Assert.Equal(40f, jpgReader.GetPageSize(1).Height);
+            Assert.Contains("/DCTDecode", PdfFiles.Latin1.GetString(File.ReadAllBytes("jpg.pdf")));
+            Assert.Equal(0, control.ConvertToPDF(tif, "tif.pdf", 0, ""));
+            Assert.Equal(2, new PdfReader("tif.pdf").NumberOfPages);
+            Assert.Equal(10043, control.ConvertToPDF("missing.png", "m.pdf", 0, ""));
+            File.WriteAllText("notes.txt", "x");
+            Assert.Equal(33029, control.ConvertToPDF("notes.txt", "n.pdf", 0, ""));
+            });
         }
 
         [Fact]
         public void PictureWithTransparencyKeepsItAsSoftMask()
         {
-            string dir = Path.GetDirectoryName(PdfFiles.TempPath("x"));
-            string old = Environment.CurrentDirectory;
-            Environment.CurrentDirectory = dir;
-            try
+            PdfFiles.InTempFolder(dir =>
             {
-                string png = Path.GetFileName(Picture("t.png", 10, 10, Color.Red, true));
-                Assert.Equal(0, new TGPDFSign().ConvertToPDF(png, "t.pdf", 0, ""));
-                PdfReader reader = new PdfReader("t.pdf");
-                PdfDictionary xobjects = reader.GetPageN(1).GetAsDict(PdfName.RESOURCES).GetAsDict(PdfName.XOBJECT);
-                PdfStream image = null;
-                foreach (PdfName k in xobjects.Keys) image = xobjects.GetAsStream(k);
-                PRStream mask = (PRStream)image.GetAsStream(PdfName.SMASK);
-                byte[] alpha = PdfReader.GetStreamBytes(mask);
-                Assert.Equal(0, alpha[0]);
-                Assert.Equal(255, alpha[1]);
-            }
-            finally
-            {
-                Environment.CurrentDirectory = old;
-            }
+            string png = Path.GetFileName(Picture("t.png", 10, 10, Color.Red, true));
+            Assert.Equal(0, new TGPDFSign().ConvertToPDF(png, "t.pdf", 0, ""));
+            PdfReader reader = new PdfReader("t.pdf");
+            PdfDictionary xobjects = reader.GetPageN(1).GetAsDict(PdfName.RESOURCES).GetAsDict(PdfName.XOBJECT);
+            PdfStream image = null;
+            foreach (PdfName k in xobjects.Keys) image = xobjects.GetAsStream(k);
+            PRStream mask = (PRStream)image.GetAsStream(PdfName.SMASK);
+            byte[] alpha = PdfReader.GetStreamBytes(mask);
+            Assert.Equal(0, alpha[0]);
+            Assert.Equal(255, alpha[1]);
+            });
         }
 
         /// <summary>Pages turned by 0, 90, 180 and 270 degrees, a crop box, and a bookmark.</summary>

@@ -36,15 +36,6 @@ namespace CaltaLio.Tests
             }
         }
 
-        /// <summary>Runs the job in a fresh folder as the current directory (ConvertToPDF takes bare file names there).</summary>
-        private static void InTempFolder(Action<string> job)
-        {
-            string dir = Path.GetDirectoryName(PdfFiles.TempPath("x")), old = Environment.CurrentDirectory;
-            Environment.CurrentDirectory = dir;
-            try { job(dir); }
-            finally { Environment.CurrentDirectory = old; }
-        }
-
         /// <summary>A plain page with RGB and CMYK fills, a JPEG picture and a text field and a FreeText note with their appearances; a page
         /// turned by 90 degrees with an RGB stroke and fill.</summary>
         private static byte[] ColourPdf()
@@ -72,7 +63,7 @@ namespace CaltaLio.Tests
         [Fact]
         public void ConvertToPDFMakesAColourPdfGrayKeepingTheFieldsLook()
         {
-            InTempFolder(dir =>
+            PdfFiles.InTempFolder(dir =>
             {
                 byte[] pdf = ColourPdf();
                 File.WriteAllBytes("colour.pdf", pdf);
@@ -105,7 +96,7 @@ namespace CaltaLio.Tests
         [Fact]
         public void ConvertToPDFTurnsAWordDocumentIntoPdfAndOtherOfficeFilesEndInAnError()
         {
-            InTempFolder(dir =>
+            PdfFiles.InTempFolder(dir =>
             {
                 using (ZipArchive zip = new ZipArchive(File.Create("letter.docx"), ZipArchiveMode.Create))
                 {

@@ -121,6 +121,15 @@ namespace CaltaLio.Tests
             return path;
         }
 
+        /// <summary>Runs the job in a fresh folder as the current directory (ConvertToPDF takes bare file names there).</summary>
+        public static void InTempFolder(Action<string> job)
+        {
+            string dir = Path.GetDirectoryName(TempPath("x")), old = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = dir;
+            try { job(dir); }
+            finally { Environment.CurrentDirectory = old; }
+        }
+
         private static void Write(Stream s, string text)
         {
             byte[] b = Latin1.GetBytes(text);
