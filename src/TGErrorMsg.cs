@@ -42,9 +42,6 @@ namespace CaltaLio
             return TGErrorMsg.LastError;
         }
         /// <summary>
-        /// 校验返回标志Key
-        /// </summary>
-        /// <summary>
         /// 是否为磁盘空间不足引起的异常（ERROR_HANDLE_DISK_FULL、ERROR_DISK_FULL）
         /// </summary>
         public static bool IsDiskFullException(Exception ex)
@@ -52,6 +49,9 @@ namespace CaltaLio
             int hrCode = System.Runtime.InteropServices.Marshal.GetHRForException(ex) & 0xFFFF;
             return ex is System.IO.IOException && (39 == hrCode || 112 == hrCode);
         }
+        /// <summary>
+        /// 校验返回标志Key
+        /// </summary>
         static readonly string errMsgHead = "CaltaLio.ErrorMsgData:";
         static readonly string strSplit = "||";
         /// <summary>

@@ -417,7 +417,7 @@ namespace CaltaLio
                 }
                 string strContantInfo = objContractInfo.ToUnicodeString();
                 byte[] arrContentInfo = Convert.FromBase64String(strContantInfo);
-                strContantInfo = Charset.GetEncoding("gb2312").GetString(arrContentInfo);
+                strContantInfo = Charset.UTF8.GetString(arrContentInfo);
                 XmlDocument xmlDoc = new XmlDocument();
                 xmlDoc.XmlResolver = null;
                 xmlDoc.LoadXml(strContantInfo);

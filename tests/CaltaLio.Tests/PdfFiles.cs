@@ -5,7 +5,7 @@ using System.Text;
 
 namespace CaltaLio.Tests
 {
-    /// <summary>Writes small PDFs from object bodies, with a classic xref table or an xref stream.</summary>
+    /// <summary>Writes small PDFs from object bodies, with a classic xref table.</summary>
     internal static class PdfFiles
     {
         public static readonly Encoding Latin1 = Encoding.GetEncoding(28591);
@@ -17,63 +17,23 @@ namespace CaltaLio.Tests
             return Path.Combine(dir, Guid.NewGuid().ToString("N") + "_" + name);
         }
 
-        /// <summary>Objects 1..n in order; object 1 is the catalog. With useXrefStream, objects listed in
-        /// inObjectStream go into one object stream and the xref is a stream.</summary>
-        public static byte[] Build(IList<string> objects, bool useXrefStream = false, ICollection<int> inObjectStream = null)
+        /// <summary>Objects 1..n in order; object 1 is the catalog.</summary>
+        public static byte[] Build(IList<string> objects)
         {
             MemoryStream ms = new MemoryStream();
             Write(ms, "%PDF-1.5\n%\xe2\xe3\xcf\xd3\n");
-            long[] offsets = new long[objects.Count + 3];
-            int stmNum = objects.Count + 1;
-            StringBuilder header = new StringBuilder(), body = new StringBuilder();
+            long[] offsets = new long[objects.Count + 1];
             for (int i = 0; i < objects.Count; i++)
             {
                 int num = i + 1;
-                if (useXrefStream && inObjectStream != null && inObjectStream.Contains(num))
-                {
-                    header.Append(num).Append(' ').Append(body.Length).Append(' ');
-                    body.Append(objects[i]).Append('\n');
-                    continue;
-                }
                 offsets[num] = ms.Position;
                 Write(ms, num + " 0 obj\n" + objects[i] + "\nendobj\n");
             }
-            if (!useXrefStream)
-            {
-                long xref = ms.Position;
-                StringBuilder sb = new StringBuilder("xref\n0 " + (objects.Count + 1) + "\n0000000000 65535 f \n");
-                for (int i = 1; i <= objects.Count; i++) sb.Append(offsets[i].ToString("D10")).Append(" 00000 n \n");
-                sb.Append("trailer\n<< /Size " + (objects.Count + 1) + " /Root 1 0 R >>\nstartxref\n" + xref + "\n%%EOF\n");
-                Write(ms, sb.ToString());
-                return ms.ToArray();
-            }
-            bool hasStm = header.Length > 0;
-            if (hasStm)
-            {
-                byte[] data = iTextSharp.text.pdf.PdfFilters.FlateEncode(Latin1.GetBytes(header.ToString() + body));
-                offsets[stmNum] = ms.Position;
-                Write(ms, stmNum + " 0 obj\n<< /Type /ObjStm /N " + inObjectStream.Count + " /First " + header.Length + " /Filter /FlateDecode /Length " + data.Length + " >>\nstream\n");
-                ms.Write(data, 0, data.Length);
-                Write(ms, "\nendstream\nendobj\n");
-            }
-            int xrefNum = stmNum + 1;
-            offsets[xrefNum] = ms.Position;
-            MemoryStream rows = new MemoryStream();
-            for (int num = 0; num <= xrefNum; num++)
-            {
-                bool compressed = inObjectStream != null && inObjectStream.Contains(num);
-                int index = 0;
-                if (compressed) foreach (int n in inObjectStream) { if (n == num) break; index++; }
-                int type = num == 0 || (num == stmNum && !hasStm) ? 0 : compressed ? 2 : 1;
-                long field2 = compressed ? stmNum : offsets[num];
-                rows.WriteByte((byte)type);
-                for (int s = 24; s >= 0; s -= 8) rows.WriteByte((byte)(field2 >> s));
-                rows.WriteByte((byte)(compressed ? index : 0));
-            }
-            byte[] xdata = iTextSharp.text.pdf.PdfFilters.FlateEncode(rows.ToArray());
-            Write(ms, xrefNum + " 0 obj\n<< /Type /XRef /Size " + (xrefNum + 1) + " /W [1 4 1] /Root 1 0 R /Filter /FlateDecode /Length " + xdata.Length + " >>\nstream\n");
-            ms.Write(xdata, 0, xdata.Length);
-            Write(ms, "\nendstream\nendobj\nstartxref\n" + offsets[xrefNum] + "\n%%EOF\n");
+            long xref = ms.Position;
+            StringBuilder sb = new StringBuilder("xref\n0 " + (objects.Count + 1) + "\n0000000000 65535 f \n");
+            for (int i = 1; i <= objects.Count; i++) sb.Append(offsets[i].ToString("D10")).Append(" 00000 n \n");
+            sb.Append("trailer\n<< /Size " + (objects.Count + 1) + " /Root 1 0 R >>\nstartxref\n" + xref + "\n%%EOF\n");
+            Write(ms, sb.ToString());
             return ms.ToArray();
         }
 

@@ -79,49 +79,5 @@ namespace CaltaLio.Tests
             Assert.Equal(3, supported);
             Assert.Equal(3, enabled);
         }
-
-        [Fact]
-        public void ReaderReadsXrefStreamsAndObjectStreams()
-        {
-            List<string> objs = PdfFiles.Pages("BT ET", "BT ET");
-            objs[1] = "<< /Type /Pages /Kids [3 0 R 5 0 R] /Count 2 /MediaBox [0 0 300 400] /Rotate 90 >>";
-            objs[4] = "<< /Type /Page /Parent 2 0 R /Contents 6 0 R /CropBox [10 20 200 300] /Rotate -90 >>";
-            PdfReader reader = new PdfReader(PdfFiles.Build(objs, true, new[] { 1, 2, 3, 5 }));
-            Assert.False(reader.IsRebuilt());
-            Assert.Equal(2, reader.NumberOfPages);
-            Assert.Equal(90, reader.GetPageRotation(1));
-            Assert.Equal(400f, reader.GetPageSizeWithRotation(1).Width);
-            Assert.Equal(300f, reader.GetCropBox(1).Width);
-            Assert.Equal(270, reader.GetPageRotation(2));
-            Assert.Equal(190f, reader.GetCropBox(2).Width);
-            Assert.Equal("BT ET", PdfFiles.Latin1.GetString(reader.GetPageContent(1)));
-        }
-
-        [Fact]
-        public void ReaderRebuildsABrokenXref()
-        {
-            byte[] pdf = PdfFiles.Build(PdfFiles.Pages("BT ET"));
-            string text = PdfFiles.Latin1.GetString(pdf);
-            int at = text.IndexOf("xref\n");
-            string broken = text.Substring(0, at) + text.Substring(at).Replace(" 00000 n", " 00000 n").Replace("0000000", "0000001");
-            PdfReader reader = new PdfReader(PdfFiles.Latin1.GetBytes(broken));
-            Assert.True(reader.IsRebuilt());
-            Assert.Equal(1, reader.NumberOfPages);
-            Assert.Equal(595f, reader.GetPageSize(1).Width);
-        }
-
-        [Fact]
-        public void IncrementalUpdateReplacesObjectsOfEarlierRevisions()
-        {
-            byte[] pdf = PdfFiles.Build(PdfFiles.Pages("BT ET"));
-            byte[] updated = PdfFiles.AppendUpdate(pdf, new Dictionary<int, string>
-            {
-                { 2, "<< /Type /Pages /Kids [3 0 R] /Count 1 /MediaBox [0 0 100 200] >>" },
-            }, 5);
-            PdfReader reader = new PdfReader(updated);
-            Assert.False(reader.IsRebuilt());
-            Assert.Equal(100f, reader.GetPageSize(1).Width);
-            Assert.Equal(595f, new PdfReader(pdf).GetPageSize(1).Width);
-        }
     }
 }

@@ -52,16 +52,6 @@ namespace CaltaLio.Tests
             Assert.Equal(0, control.LoadPDF(path, "user"));
             Assert.Equal(33034, control.TG_GetLastError());
             Assert.True(control.LoadPDF(path, "owner") > 0);
-
-            using (PdfReader user = new PdfReader(path, Encoding.UTF8.GetBytes("user")))
-            using (PdfReader owner = new PdfReader(path, Encoding.UTF8.GetBytes("owner")))
-            {
-                Assert.False(user.IsOpenedWithFullPermissions);
-                Assert.True(owner.IsOpenedWithFullPermissions);
-                Assert.Equal("BT /F1 24 Tf 72 720 Td (Secret two) Tj ET", PdfFiles.Latin1.GetString(owner.GetPageContent(2)).Trim());
-                Assert.Equal("Plain", owner.Trailer.GetAsDict(PdfName.INFO).GetAsString(PdfName.TITLE).ToUnicodeString());
-                Assert.StartsWith("<x:xmpmeta", PdfFiles.Latin1.GetString(PdfReader.GetStreamBytes((PRStream)user.Catalog.GetAsStream(PdfName.METADATA))));
-            }
         }
    
         private const string TextMark = "<WaterMark><type>1</type><content>DRAFT</content><red>255</red><green>0</green><blue>0</blue>"

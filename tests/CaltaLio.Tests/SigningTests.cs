@@ -18,13 +18,13 @@ namespace CaltaLio.Tests
             var cases = new[]
             {
                 new { Extra = "<isRealSign>0</isRealSign>", Item = Item(1, "1", 100, 700, "<posType>2</posType><width>80</width><height>80</height>"),
-                    Names = "Signature1", Pos = "98 618" },
-                new { Extra = "<isRealSign>0</isRealSign>", Item = Item(2, "1-3", 300, 300), Names = "Signature1 Signature1_QF_2 Signature1_QF_3", Pos = "251.2 251.2" },
+                    Names = "Signature1", Fields = 1, Pos = "98 618" },
+                new { Extra = "<isRealSign>0</isRealSign>", Item = Item(2, "1-3", 300, 300), Names = "Signature1", Fields = 3, Pos = "251.2 251.2" },
                 new { Extra = "<isRealSign>1</isRealSign><isTopLeft>1</isTopLeft>", Item = Item(2, "0", 300, 100),
-                    Names = "Signature1 Signature1_R_QF_2 Signature1_R_QF_3", Pos = "251.2 693.2" },
-                new { Extra = "<isRealSign>1</isRealSign>", Item = Item(3, "0", 0, 400), Names = "Signature1 Signature1_R_QF_2 Signature1_R_QF_3", Pos = "559.8 351.2" },
-                new { Extra = "", Item = Item(4, "1,150,650|3,400,200", 0, 0), Names = "Signature1 Signature1_RMUL_1_QF_3", Pos = "101.2 601.2" },
-                new { Extra = "", Item = Item(4, "", 0, 0, "<keyWord>Page 3</keyWord>"), Names = "Signature1", Pos = "61.23 677.33" },
+                    Names = "Signature1 Signature1_R_QF_2 Signature1_R_QF_3", Fields = 3, Pos = "251.2 693.2" },
+                new { Extra = "<isRealSign>1</isRealSign>", Item = Item(3, "0", 0, 400), Names = "Signature1 Signature1_R_QF_2 Signature1_R_QF_3", Fields = 3, Pos = "559.8 351.2" },
+                new { Extra = "", Item = Item(4, "1,150,650|3,400,200", 0, 0), Names = "Signature1", Fields = 2, Pos = "101.2 601.2" },
+                new { Extra = "", Item = Item(4, "", 0, 0, "<keyWord>Page 3</keyWord>"), Names = "Signature1", Fields = 1, Pos = "61.23 677.33" },
             };
             foreach (var c in cases)
             {
@@ -35,6 +35,10 @@ namespace CaltaLio.Tests
                 Assert.Equal(c.Names, string.Join(" ", All(xml, "name")));
                 Assert.Equal(new[] { "1" }, All(xml, "verify"));
                 Assert.Equal(c.Pos, All(xml, "posx")[0] + " " + All(xml, "posy")[0]);
+                // copies made with isRealSign 0 are only shown: they are in the form, but hold no signature
+                AcroFields af = new PdfReader(signedPath).AcroFields;
+                Assert.Equal(c.Fields, af.Fields.Count);
+                Assert.Equal(c.Extra.Contains("<isRealSign>1") ? c.Fields : 1, af.GetSignatureNames().Count);
             }
         }
 
@@ -48,7 +52,7 @@ namespace CaltaLio.Tests
             byte[] a = File.ReadAllBytes(first), b = File.ReadAllBytes(second);
             Assert.True(a.SequenceEqual(b.Take(a.Length)));
             string xml = control.GetPDFSignInfo(second, "", 0, 0, 0);
-            Assert.Equal("Signature1 Signature1_QF_2 Signature2", string.Join(" ", All(xml, "name")));
+            Assert.Equal("Signature1 Signature2", string.Join(" ", All(xml, "name")));
             Assert.Equal(new[] { "1", "1" }, All(xml, "verify"));
         }
 
@@ -146,7 +150,7 @@ namespace CaltaLio.Tests
         {
             TGPDFSign control = new TGPDFSign();
             string signedPath = PdfFiles.TempPath("qf21.pdf");
-            Assert.Equal("0 0 0", Sign(control, Pdf(21), signedPath, Info("", Item(3, "0", 0, 400))));
+            Assert.Equal("0 0 0", Sign(control, Pdf(21), signedPath, Info("<isRealSign>1</isRealSign>", Item(3, "0", 0, 400))));
             string xml = control.GetPDFSignInfo(signedPath, "", 0, 0, 0);
             string[] widths = All(xml, "posw"), pages = All(xml, "pageNo");
             Assert.Equal(21, widths.Length);

@@ -140,7 +140,7 @@ namespace CaltaLio.Tests
 
         public static string InfoWith(string certB64, string seal, string extra, params string[] items)
         {
-            StringBuilder sb = new StringBuilder("<Signature><certB64>" + certB64 + "</certB64><sid>SID</sid><sealData>" + seal + "</sealData>" + extra);
+            StringBuilder sb = new StringBuilder("<Signature><certB64>" + certB64 + "</certB64><sid>签章甲</sid><sealData>" + seal + "</sealData>" + extra);
             foreach (string item in items) sb.Append("<signList>" + item + "</signList>");
             return sb.Append("</Signature>").ToString();
         }

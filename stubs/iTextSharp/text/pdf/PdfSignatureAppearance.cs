@@ -19,7 +19,6 @@ namespace iTextSharp.text.pdf
         private int page = 1;
         private PdfTemplate appearance;
         private bool cacheAppearance = true;
-        internal readonly List<PdfFormField> CreatedFields = new List<PdfFormField>();
         private byte[] file;
         private long contentsStart, contentsEnd;
         private bool closed;
@@ -115,12 +114,6 @@ namespace iTextSharp.text.pdf
                 ForgetAppearance(true);
                 field.SetAppearance(PdfAnnotation.APPEARANCE_NORMAL, GetAppearance());
             }
-            // fields made for this signature whose /V points to a reference never written point to it
-            foreach (PdfFormField f in CreatedFields)
-            {
-                PdfIndirectReference v = f.Get(PdfName.V) as PdfIndirectReference;
-                if (v != null && !writer.IsWritten(v)) f.Put(PdfName.V, refSig);
-            }
             stamper.AddAnnotation(field, page);
 
             int size = exclusionSizes[PdfName.CONTENTS];
@@ -205,7 +198,6 @@ namespace iTextSharp.text.pdf
             field.Put(PdfName.FT, PdfName.SIG);
             field.Put(PdfName.TYPE, PdfName.ANNOT);
             field.Put(PdfName.SUBTYPE, PdfName.WIDGET);
-            if (writer.SignatureAppearance != null) writer.SignatureAppearance.CreatedFields.Add(field);
             return field;
         }
 

@@ -36,8 +36,6 @@ namespace iTextSharp.text.pdf
         /// <summary>The signature being added, for a stamper made by PdfStamper.CreateSignature.</summary>
         internal PdfSignatureAppearance SignatureAppearance;
 
-        internal bool IsWritten(PdfIndirectReference r) { return offsets.ContainsKey(r.Number); }
-
         internal long OffsetOf(int number) { return offsets[number]; }
 
         /// <summary>Writes the signed file to the output stream and closes it.</summary>

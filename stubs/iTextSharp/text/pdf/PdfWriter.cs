@@ -286,6 +286,7 @@ namespace iTextSharp.text.pdf
         {
             if (closed) return;
             if (document != null && document.IsOpen()) document.Close();
+            if (pageRefs.Count == 0) throw new IOException(iTextSharp.text.error_messages.MessageLocalization.GetComposedMessage("the.document.has.no.pages"));
             closed = true;
             PdfDictionary pages = new PdfDictionary(PdfName.PAGES);
             PdfArray kids = new PdfArray();
