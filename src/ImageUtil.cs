@@ -157,8 +157,14 @@ namespace CaltaLio
                         iTextSharp.text.Image imgPdf = iTextSharp.text.Image.GetInstance(smallerBmp, ImageFormat.Png);
 
                         imageList.Add(imgPdf);
+
+                        smallerBmp.Dispose();
                     }
                 }
+
+                sealedBmp.Dispose();
+                image.Dispose();
+                ms.Close();
             }
             catch (Exception ex)
             {
@@ -187,23 +193,34 @@ namespace CaltaLio
 
                 Bitmap bmp = new Bitmap(width, height, PixelFormat.Format32bppArgb);
                 Graphics grap = Graphics.FromImage(bmp);
-                grap.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-                grap.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.High;
-
-                grap.DrawImage(image, new Rectangle(0, 0, width, height), 0, 0, width, height, GraphicsUnit.Pixel);
-
-                if (waterMark.Type == SES_WaterMark.SES_WM_TYPE_Text)
+                try
                 {
-                    DrawWMString(grap, width, height, waterMark);
+                    grap.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+                    grap.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.High;
+
+                    grap.DrawImage(image, new Rectangle(0, 0, width, height), 0, 0, width, height, GraphicsUnit.Pixel);
+
+                    if (waterMark.Type == SES_WaterMark.SES_WM_TYPE_Text)
+                    {
+                        DrawWMString(grap, width, height, waterMark);
+                    }
+
+                    if (waterMark.Type == SES_WaterMark.SES_WM_TYPE_Img)
+                    {
+                        DrawWMImage(grap, width, height, waterMark, isSealWM);
+                    }
+                }
+                catch (Exception)
+                {
+                    bmp.Dispose();
+                    throw;
+                }
+                finally
+                {
+                    grap.Dispose();
                 }
 
-                if (waterMark.Type == SES_WaterMark.SES_WM_TYPE_Img)
-                {
-                    DrawWMImage(grap, width, height, waterMark, isSealWM);
-                }
-
-                grap.Dispose();
-
+                image.Dispose();
                 image = bmp;
             }
         }
@@ -227,6 +244,10 @@ namespace CaltaLio
             int i;
             for (i = 0; i < ftSize.Length; ++i)
             {
+                if (null != fnt)
+                {
+                    fnt.Dispose();
+                }
                 fnt = new Font("Arial Black", ftSize[i], FontStyle.Bold);
                 sizef = grap.MeasureString(waterMark.Content, fnt);
                 if ((UInt16)sizef.Width < (UInt16)width)
@@ -240,6 +261,9 @@ namespace CaltaLio
             float top = (height - sizef.Height) / 2.0f;
 
             grap.DrawString(waterMark.Content, fnt, brh, left, top, StringFormat.GenericDefault);
+
+            brh.Dispose();
+            fnt.Dispose();
         }
 
         private static void DrawWMImage(Graphics grap, int width, int height, SES_WaterMark waterMark, bool isSealWM)
@@ -271,6 +295,9 @@ namespace CaltaLio
                     img.MakeTransparent(Color.White);
 
                     grap.DrawImage(img, new Rectangle(stpX, stpY, drawW, drawH), 0, 0, drawW, drawH, GraphicsUnit.Pixel, imgAttrs);
+
+                    img.Dispose();
+                    imgAttrs.Dispose();
                 }
             }
         }

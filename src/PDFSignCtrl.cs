@@ -288,6 +288,7 @@ namespace CaltaLio
             ErrorMsgData nErrCode = TGErrorMsg.TG_OK;
             Rectangle visibleRect = null;
             Rectangle ret = new Rectangle(area);
+            area = new Rectangle(area); // 在副本上修正，调用者的区域（多页盖章各页共用）保持不变
             try {
                 if (TGConfig.IsSignInPage!=0 || 1 == m_SignatureInfo.CheckSignArea)
                 {
@@ -464,13 +465,13 @@ namespace CaltaLio
                         }
                         if (0 == index)
                         {
-                            area = CheckAndUpdateSignPos(area, m_PDFReader, pageNum);
-                            sigApp.SetVisibleSignature(area, pageNum, fieldName);
-                            SetSignAppearance(sigApp, pageNum, m_SignatureInfo.X509Cert, area, sealImage);
+                            Rectangle firstArea = CheckAndUpdateSignPos(area, m_PDFReader, pageNum);
+                            sigApp.SetVisibleSignature(firstArea, pageNum, fieldName);
+                            SetSignAppearance(sigApp, pageNum, m_SignatureInfo.X509Cert, firstArea, sealImage);
 
                             this.tgPdfFormFieldList.Clear();
 
-                            qfCacheData = new Mul_Sign_First_Cache_Data(area, pageNum, fieldName, sealImage);
+                            qfCacheData = new Mul_Sign_First_Cache_Data(firstArea, pageNum, fieldName, sealImage);
                         }
                         SetSignAppearanceMuti(sigApp, pageNums, area, sealImage, fieldName, idx, signListData);
                     }
@@ -904,8 +905,15 @@ namespace CaltaLio
                 CreateSignStamper();
             }
             Stream s = m_PdfStamper.SignatureAppearance.GetRangeStream();
-            s.Seek(0, SeekOrigin.Begin);
-            hash = TGUtils.ComputeHash(s, hashAlgorithm);
+            try
+            {
+                s.Seek(0, SeekOrigin.Begin);
+                hash = TGUtils.ComputeHash(s, hashAlgorithm);
+            }
+            finally
+            {
+                s.Close();
+            }
             if (!m_SignatureInfo.IsPDFP7)
             {// SM2不支持PDF P7标准，不是采用标注标注签章，是采用填充固定长度字符串后进行替换，只能直接将原文Hash传到签名卡进行签名
                 this.m_HashInfB64 = Convert.ToBase64String(hash);
@@ -929,7 +937,6 @@ namespace CaltaLio
                 //将取得的数字签章属性值加以 BASE64编码 返回
                 this.m_HashInfB64 = Convert.ToBase64String(byte_authenticatedAttributeBytes);
             }
-            s.Close();
             return this.m_HashInfB64;
         }
         /// <summary>

@@ -126,7 +126,7 @@ namespace CaltaLio
                     if (!string.IsNullOrEmpty(type))
                     {
                         this.picRotate = Convert.ToInt32(type);
-                        if (0 > this.picRotate && PIC_MAX_ROTATE <= this.picRotate)
+                        if (0 > this.picRotate || PIC_MAX_ROTATE <= this.picRotate)
                         {
                             TGErrorMsg.ThrowErrMsg(TGErrorMsg.TG_INVALID_VALUE);
                         }
@@ -196,10 +196,12 @@ namespace CaltaLio
         {
             Image resultImg = null;
             Graphics graph = null;
+            Image image = null;
+            ImageAttributes imageAttr = null;
 
             try
             {
-                Image image = Image.FromFile(picPath);
+                image = Image.FromFile(picPath);
                 // Get the image’s original width and height
                 int originalWidth = image.Width;
                 int originalHeight = image.Height;
@@ -207,7 +209,7 @@ namespace CaltaLio
                 int rotateWidth = image.Width;    //原始图片的宽
                 int rotateHeight = image.Height;  //原始图片的高
 
-                // 360 reduces to 0, so that case takes the unrotated path below.
+                // The page XML allows 0 to 359 only; a whole turn would reduce to 0 and take the unrotated path below.
                 rotateAngle = rotateAngle % 360;
                 if (0 != rotateAngle)
                 {
@@ -252,7 +254,7 @@ namespace CaltaLio
                     graph.TranslateTransform(-center.X, -center.Y);
                 }
                 
-                ImageAttributes imageAttr = new ImageAttributes();
+                imageAttr = new ImageAttributes();
                 //图片只需要转灰度图
                 if (1 == isToGray)
                 {
@@ -273,14 +275,31 @@ namespace CaltaLio
                     imageAttr);
 
                 graph.ResetTransform();
-                
-                // clean up to release resources
-                graph.Dispose();
             }
             catch (Exception e)
             {
+                if (null != resultImg)
+                {
+                    resultImg.Dispose();
+                }
                 tgLog.logWrite(e);
                 TGErrorMsg.ThrowErrMsg(TGErrorMsg.TG_PIC_CONVERT_FAILED);
+            }
+            finally
+            {
+                // clean up to release resources
+                if (null != graph)
+                {
+                    graph.Dispose();
+                }
+                if (null != imageAttr)
+                {
+                    imageAttr.Dispose();
+                }
+                if (null != image)
+                {
+                    image.Dispose();
+                }
             }
  
             return resultImg;
@@ -353,9 +372,11 @@ namespace CaltaLio
                 if (1 == objPageInfo.picIsToGray
                     || objPageInfo.picRotate != 0)
                 {
-                    Image backgroup = PicToConvert(objPageInfo.picPath, objPageInfo.picIsToGray, objPageInfo.picRotate);
-                    // PNG is lossless and keeps the transparent corners left by rotation.
-                    img = iTextSharp.text.Image.GetInstance(backgroup, System.Drawing.Imaging.ImageFormat.Png);     
+                    using (Image backgroup = PicToConvert(objPageInfo.picPath, objPageInfo.picIsToGray, objPageInfo.picRotate))
+                    {
+                        // PNG is lossless and keeps the transparent corners left by rotation.
+                        img = iTextSharp.text.Image.GetInstance(backgroup, System.Drawing.Imaging.ImageFormat.Png);
+                    }
                 }
                 else
                 {

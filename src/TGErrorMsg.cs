@@ -55,10 +55,6 @@ namespace CaltaLio
         static readonly string errMsgHead = "CaltaLio.ErrorMsgData:";
         static readonly string strSplit = "||";
         /// <summary>
-        /// 最后一次的异常记录
-        /// </summary>
-        public static ErrorMsgData LastError = TG_OK;
-        /// <summary>
         /// 返回参数 错误码 字符串Key
         /// </summary>
         public static string KEY_ERROR_CODE = "errorCode";
@@ -73,6 +69,11 @@ namespace CaltaLio
         /// 定义成功码 
         /// </summary>
         public static readonly ErrorMsgData TG_OK = new ErrorMsgData(0, "成功");
+
+        /// <summary>
+        /// 最后一次的异常记录（在TG_OK之后初始化）
+        /// </summary>
+        public static ErrorMsgData LastError = TG_OK;
 
         /// <summary>
         /// 参数值无效

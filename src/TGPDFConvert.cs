@@ -248,10 +248,11 @@ namespace CaltaLio
             iTextSharp.text.Document doc = null;
             iTextSharp.text.pdf.PdfWriter writer = null;
             float pxMargin = TGConfig.GetConfigByKey("TIFMargin", 0); //TIF转PDF后页边距默认为0
+            System.Drawing.Image image = null;
 
             try
             {
-                System.Drawing.Image image = System.Drawing.Image.FromFile(srcFilePath);
+                image = System.Drawing.Image.FromFile(srcFilePath);
                 Guid objGuid;
                 objGuid = (Guid)image.FrameDimensionsList.GetValue(0);
 
@@ -286,6 +287,7 @@ namespace CaltaLio
             {
                 if (doc != null && doc.IsOpen()) { doc.Close(); }
                 if (writer != null) writer.Close();
+                if (image != null) image.Dispose();
             }
 
             return errMsg;
@@ -339,13 +341,19 @@ namespace CaltaLio
             using (FileStream outStream = new FileStream(fileNameNew, FileMode.Create))
             {
                 PdfReader reader = TGPDFSign.GetPdfReader(fileNameExisting, password, 0, false);
-                PdfStamper stamper = new PdfStamper(reader, outStream);
+                try
+                {
+                    PdfStamper stamper = new PdfStamper(reader, outStream);
 
-                stamper.FormFlattening = true;
-                stamper.AnnotationFlattening = true;
-                stamper.FreeTextFlattening = true;
-                stamper.Close();
-                reader.Close();
+                    stamper.FormFlattening = true;
+                    stamper.AnnotationFlattening = true;
+                    stamper.FreeTextFlattening = true;
+                    stamper.Close();
+                }
+                finally
+                {
+                    reader.Close();
+                }
             }
         }
 

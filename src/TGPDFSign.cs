@@ -50,15 +50,20 @@ namespace CaltaLio
         //GetInterfaceSafetyOptions这个方法用来告诉vb企图创建的service支持哪种方式初始化
         //具体参数可参见iObjectSafetyDemo
 
+        //控件可读写、删除本地文件，不声明对不受信任的调用者和数据安全
         public void GetInterfaceSafetyOptions(int riid, out int pdwSupportedOptions, out int pdwEnabledOptions)
         {
-            pdwSupportedOptions = 3;
-            pdwEnabledOptions = 3;
+            pdwSupportedOptions = 0;
+            pdwEnabledOptions = 0;
         }
 
-        //在这里我们什么处理都不做
+        //不支持任何安全选项，要求启用时返回E_FAIL
         public void SetInterfaceSafetyOptions(int riid, int pdwSupportedOptions, int pdwEnabledOptions)
         {
+            if (0 != (pdwSupportedOptions & pdwEnabledOptions))
+            {
+                throw new System.Runtime.InteropServices.COMException("", unchecked((int)0x80004005));
+            }
         }
 
         #endregion
@@ -304,10 +309,10 @@ namespace CaltaLio
                             if (!strTmp.Contains(ch_1))
                             {
                                 strQFIndex = strQFIndex.Substring(0, iPos);
-                                qfIndex = Convert.ToInt32(strQFIndex);
                                 break;
                             }
                         }
+                        qfIndex = Convert.ToInt32(strQFIndex);
                     }
 
                     for (Int32 i = 0; i < signList.Count; i++)
@@ -1082,7 +1087,7 @@ namespace CaltaLio
             }
             catch (Exception ex)
             {
-                tgLog.logWrite(ex);
+                TGErrorMsg.GetErrorMsg(ex);
             }
             string[] logStr_1 = { "GetFileContentHash:", hashDataBase64 };
             tgLog.logWrite(logStr_1);
@@ -1341,6 +1346,7 @@ namespace CaltaLio
                 byte[] delPdfByte = new byte[delPDFStream.Length];
                 delPDFStream.Seek(0, SeekOrigin.Begin);
                 int iLen = delPDFStream.Read(delPdfByte, 0, (Int32)delPDFStream.Length);
+                delPDFStream.Close();
 
                 pdfReader.Close();
                 pdfReader = null;
@@ -1351,9 +1357,15 @@ namespace CaltaLio
                     despFilePath = filePath;
                 }
                 FileStream fs = new FileStream(despFilePath, FileMode.Create, FileAccess.Write);
-                fs.Write(delPdfByte, 0, iLen);
-                fs.Flush();
-                fs.Close();
+                try
+                {
+                    fs.Write(delPdfByte, 0, iLen);
+                    fs.Flush();
+                }
+                finally
+                {
+                    fs.Close();
+                }
             }
             catch (Exception ex)
             {
@@ -1670,7 +1682,7 @@ namespace CaltaLio
             }
             catch (Exception ex)
             {
-                tgLog.logWrite(ex);
+                err = TGErrorMsg.GetErrorMsg(ex);
             }
             return err.errorCode;
         }
@@ -2073,7 +2085,7 @@ namespace CaltaLio
                 xmlDoc = XmlUtil.CreateXmlDoc("GetPDFBookmarkRes");
                 pdfReader = GetPdfReader(filePath, password, TG_FILE_TYPE_PATH, false);
                 IList<System.Collections.Generic.Dictionary<string, object>> list = SimpleBookmark.GetBookmark(pdfReader);
-                for (Int32 index = 0; index < list.Count; index++)
+                for (Int32 index = 0; null != list && index < list.Count; index++)
                 {
                     string strBookmark = BookmarkToString(list[index]);
                     if (!string.IsNullOrEmpty(strBookmark))
@@ -2081,7 +2093,7 @@ namespace CaltaLio
                         XmlUtil.AddNode(xmlDoc, "bookmark", strBookmark, true);
                     }
                 }
-                if (0 < list.Count)
+                if (null != list && 0 < list.Count)
                 {
                     err = TGErrorMsg.TG_OK;
                 }
@@ -2166,7 +2178,7 @@ namespace CaltaLio
                 }
             }
 
-            if (0 == bookmarkList.Count)
+            if (0 == bookmarkList.Count && !isDelete)
             {
                 TGErrorMsg.ThrowErrMsg(TGErrorMsg.TG_INVALID_VALUE);
             }

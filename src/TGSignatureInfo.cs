@@ -27,6 +27,7 @@ namespace CaltaLio
         public int sealOpacity = 230;
         public string keyWord = "";
         public int ignoreCase = 1;
+        public bool isSealScale = true;
     }
     class TGSignatureInfo
     {
@@ -104,7 +105,7 @@ namespace CaltaLio
                 name.CompareTo(PdfGState.BM_EXCLUSION) != 0)
             {
                 name = null;
-                tgLog.logWrite("signatureGraphicGState:" + sealGState);
+                tgLog.logWrite("signatureGraphicGState:" + str);
             }
 
             if (name != null)
@@ -149,7 +150,6 @@ namespace CaltaLio
         bool isSm2 = false;
         bool isPDFP7 = true;
         PdfGState sealGState = null;
-        private bool isSealScale = true;
         private int checkSignArea = 0;
         bool isCloud = false;
         int sigCertType = 0;
@@ -365,7 +365,7 @@ namespace CaltaLio
                         signListItem.sealOpacity = sealOpacity;
                         if (signListItem.width > 1f && signListItem.height > 1f)
                         {
-                            isSealScale = false;
+                            signListItem.isSealScale = false;
                         }
                     }
                 }
@@ -393,7 +393,7 @@ namespace CaltaLio
                     }
                     if (signListItem.width > 1f && signListItem.height > 1f)
                     {
-                        isSealScale = false;
+                        signListItem.isSealScale = false;
                     }
 
                     resultStr = XmlUtil.GetElementText(signItem, "sealOpacity");
@@ -561,7 +561,7 @@ namespace CaltaLio
             Rectangle rc = null;
             float sealWidth = signListItem.sealData.SealInfo.Picture.Width;
             float sealHeight = signListItem.sealData.SealInfo.Picture.Height;
-            if (isSealScale)
+            if (signListItem.isSealScale)
             {
                 sealWidth = signListItem.sealData.SealInfo.Picture.Width * sealScale;
                 sealHeight = signListItem.sealData.SealInfo.Picture.Height * sealScale;
@@ -598,10 +598,15 @@ namespace CaltaLio
             Rectangle rc = null;
             float sealWidth = signListItem.sealData.SealInfo.Picture.Width / sealNum;
             float sealHeight = signListItem.sealData.SealInfo.Picture.Height;
-            if (isSealScale)
+            if (signListItem.isSealScale)
             {
                 sealWidth = signListItem.sealData.SealInfo.Picture.Width * sealScale / sealNum;
                 sealHeight = signListItem.sealData.SealInfo.Picture.Height * sealScale;
+            }
+            else
+            {
+                sealWidth = signListItem.width / sealNum;
+                sealHeight = signListItem.height;
             }
             Rectangle cropBox = reader.GetCropBox(pageNum);
             if (reader.GetPageRotation(pageNum) % 180 != 0) {  

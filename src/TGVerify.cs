@@ -51,7 +51,6 @@ namespace CaltaLio
             // The result is one TG_VerfiyResult element holding these flags. The exception field
             // and the final XML are both logged before returning.
             string xml = XmlUtil.GenNodeStr("filterSubtype", verifyRes.filterSubtype);
-            xml += XmlUtil.GenNodeStr("filterSubtype", verifyRes.filterSubtype);
             xml += XmlUtil.GenNodeStr("verifyResult", verifyRes.verifyResult);
             xml += XmlUtil.GenNodeStr("absentEncContDigestCompare", verifyRes.absentEncContDigestCompare);
             xml += XmlUtil.GenNodeStr("verifyRSAdata", verifyRes.verifyRSAdata);
@@ -216,24 +215,28 @@ namespace CaltaLio
                     //当前目录为调用者文件夹，不能用绝对路径替换
                     string whereCurrentFile = Environment.CurrentDirectory;
                     Environment.CurrentDirectory = oesDllPath;
-
-                    //验证正确返回0
-                    verifyRes = OES_Verify(certList, certList.Length, docProperty, docProperty.Length, srcDigest, srcDigest.Length, signMethod, signMethod.Length, signDateTime, signDateTime.Length, signedValue, signedValue.Length, iOnline);
-                    if (verifyRes != 0)
+                    try
                     {
-                        // A 4096-byte buffer receives the message. The whole buffer is then
-                        // converted from UTF-8, not just the reported length.
-                        int errMessageLen = 4096;
-                        byte[] errMessage = new byte[errMessageLen];
+                        //验证正确返回0
+                        verifyRes = OES_Verify(certList, certList.Length, docProperty, docProperty.Length, srcDigest, srcDigest.Length, signMethod, signMethod.Length, signDateTime, signDateTime.Length, signedValue, signedValue.Length, iOnline);
+                        if (verifyRes != 0)
+                        {
+                            // A 4096-byte buffer receives the message. The whole buffer is then
+                            // converted from UTF-8, not just the reported length.
+                            int errMessageLen = 4096;
+                            byte[] errMessage = new byte[errMessageLen];
 
-                        OES_GetErrMessage(verifyRes, ref errMessage[0], ref errMessageLen);
+                            OES_GetErrMessage(verifyRes, ref errMessage[0], ref errMessageLen);
 
-                        verifyResMsgStr = TGUtils.ConvertFormUTF8(errMessage);
+                            verifyResMsgStr = TGUtils.ConvertFormUTF8(errMessage);
+                        }
                     }
-
-                    // Restores the caller's working directory, which is shared by the whole
-                    // process, once the native call and its message lookup are done.
-                    Environment.CurrentDirectory = whereCurrentFile;
+                    finally
+                    {
+                        // Restores the caller's working directory, which is shared by the whole
+                        // process, once the native call and its message lookup are done or failed.
+                        Environment.CurrentDirectory = whereCurrentFile;
+                    }
                 }
                 else
                 {

@@ -211,7 +211,7 @@ namespace CaltaLio
             if (0 < pathlist.Count)
             {
                 XmlElement rootElem = xmlDoc.DocumentElement;
-                for (int i = 1; i < pathlist.Count - 1; i++)
+                for (int i = 1; i < pathlist.Count - 1 && null != rootElem; i++)
                     rootElem = GetElement(rootElem, pathlist[i]);
 
                 if (null != rootElem)

@@ -39,14 +39,20 @@ namespace CaltaLio
                     }
                     FileStream fs = new FileStream(lastLogFile, FileMode.Append);
                     StreamWriter sw = new StreamWriter(fs);
-                    sw.Write(DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss "));
-                    foreach (string str in logs)
+                    try
                     {
-                        sw.Write(str);
+                        sw.Write(DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss "));
+                        foreach (string str in logs)
+                        {
+                            sw.Write(str);
+                        }
+                        sw.Write("\r\n");
+                        sw.Flush();
                     }
-                    sw.Write("\r\n");
-                    sw.Flush();
-                    sw.Close();
+                    finally
+                    {
+                        sw.Close();
+                    }
                 }
             }
             catch (Exception ex)
@@ -62,7 +68,7 @@ namespace CaltaLio
                             File.Delete(lastLogFile);
                         }
                     }
-                    File.WriteAllText(lastLogFile, DateTime.Now.ToString("yyyyMMdd_HHmmss") + "ex.Message:" + ex.Message + "\r\nex.StackTrace:" + ex.StackTrace);
+                    File.AppendAllText(lastLogFile, DateTime.Now.ToString("yyyyMMdd_HHmmss") + "ex.Message:" + ex.Message + "\r\nex.StackTrace:" + ex.StackTrace + "\r\n");
                 }
                 catch (Exception)
                 {
@@ -78,7 +84,7 @@ namespace CaltaLio
         {
             if (ex != null)
             {
-                logWrite(new string[] { "ex.Message:%s", ex.Message, "\r\nex.StackTrace:%s", ex.StackTrace });
+                logWrite(new string[] { "ex.Message:", ex.Message, "\r\nex.StackTrace:", ex.StackTrace });
             }
         }
     }

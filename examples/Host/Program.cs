@@ -2,7 +2,8 @@
  * Example host: does the part of the program that loads the control. It creates the real
  * TGPDFSign and reads calls from standard input, one per line, tab-separated: the method name
  * (of PDFSignInterface, or IObjectSafety), then its arguments; "@path" stands for that file's text.
- * It prints each call's return value on a line of its own (out values joined by "/").
+ * It prints each call's return value on a line of its own (out values joined by "/"; a call that
+ * fails as a COM call would gives "HRESULT 0x...").
  */
 using System;
 using System.Globalization;
@@ -39,7 +40,18 @@ class Program
                 args[i] = ps[i].IsOut ? null : Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
             }
             MethodInfo method = typeof(TGPDFSign).GetMethod(declared.Name, ps.Select(p => p.ParameterType).ToArray());
-            object ret = method.Invoke(control, args);
+            object ret;
+            try
+            {
+                ret = method.Invoke(control, args);
+            }
+            catch (TargetInvocationException e)
+            {
+                // what a COM caller gets back: the failure's HRESULT
+                Console.WriteLine("HRESULT 0x" + e.InnerException.HResult.ToString("X8"));
+                Console.Out.Flush();
+                continue;
+            }
             string[] outs = ps.Where(p => p.IsOut).Select(p => Convert.ToString(args[p.Position], CultureInfo.InvariantCulture)).ToArray();
             Console.WriteLine(method.ReturnType == typeof(void) ? string.Join("/", outs) : Convert.ToString(ret, CultureInfo.InvariantCulture));
             Console.Out.Flush();

@@ -67,6 +67,16 @@ namespace CaltaLio.seal
                 {
                     this.createDate = str;
                 }
+                str = XmlUtil.GetElementText(element, Key_ValidStart);
+                if (!string.IsNullOrEmpty(str))
+                {
+                    this.validStart = str;
+                }
+                str = XmlUtil.GetElementText(element, Key_ValidEnd);
+                if (!string.IsNullOrEmpty(str))
+                {
+                    this.validEnd = str;
+                }
             }
             catch (Exception exception)
             {

@@ -216,7 +216,7 @@ namespace CaltaLio.seal
                 tgLog.logWrite(exception);
                 flag = false;
             }
-            this.isUseWM = true;
+            this.isUseWM = flag;
             return flag;
         }
     }

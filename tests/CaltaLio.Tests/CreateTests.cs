@@ -40,6 +40,7 @@ namespace CaltaLio.Tests
             TGPDFSign control = new TGPDFSign();
             string png = Picture("a.png", 200, 100, Color.Red, true), jpg = Picture("b.jpg", 300, 150, Color.Green);
             Assert.Equal(10004, control.CreatePDFUpdate(PageXml(png, "")));
+            Assert.Equal(10004, control.CreatePDFFinish());
             string output = PdfFiles.TempPath("created.pdf");
             Assert.Equal(0, control.CreatePDFInit(output, 595, 842));
             Assert.Equal(0, control.CreatePDFUpdate(PageXml(png, "<scaleType>0</scaleType><margin>20,20,30,30</margin>")));
@@ -157,6 +158,9 @@ namespace CaltaLio.Tests
             doc.LoadXml(control.GetPDFBookmark(path, ""));
             Assert.Equal(1, doc.SelectNodes("//bookmark").Count);
             Assert.Equal("Parts", doc.SelectSingleNode("//bookmark/Title").InnerText);
+            // the last bookmark can go too
+            Assert.Equal(0, control.DeletePDFBookmark(path, "", "<ROOT><bookmark><Title>Parts</Title></bookmark></ROOT>"));
+            Assert.Contains("<errorCode>33043</errorCode>", control.GetPDFBookmark(path, ""));
         }
     }
 }

@@ -72,12 +72,15 @@ namespace CaltaLio.Tests
         }
 
         [Fact]
-        public void InterfaceSafetyOptionsAreBothThree()
+        public void ControlClaimsNoScriptingSafetyAndRefusesToBeMadeSafe()
         {
             int supported, enabled;
-            new TGPDFSign().GetInterfaceSafetyOptions(0, out supported, out enabled);
-            Assert.Equal(3, supported);
-            Assert.Equal(3, enabled);
+            TGPDFSign control = new TGPDFSign();
+            control.GetInterfaceSafetyOptions(0, out supported, out enabled);
+            Assert.Equal(0, supported);
+            Assert.Equal(0, enabled);
+            int safe = IObjectSafetyEnums.INTERFACESAFE_FOR_UNTRUSTED_CALLER | IObjectSafetyEnums.INTERFACESAFE_FOR_UNTRUSTED_DATA;
+            Assert.Equal(unchecked((int)0x80004005), Assert.Throws<System.Runtime.InteropServices.COMException>(() => control.SetInterfaceSafetyOptions(0, safe, safe)).HResult);
         }
     }
 }

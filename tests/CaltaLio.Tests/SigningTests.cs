@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using iTextSharp.text.pdf;
 using Xunit;
 using static CaltaLio.Tests.TestSigner;
@@ -35,11 +36,28 @@ namespace CaltaLio.Tests
                 Assert.Equal(c.Names, string.Join(" ", All(xml, "name")));
                 Assert.Equal(new[] { "1" }, All(xml, "verify"));
                 Assert.Equal(c.Pos, All(xml, "posx")[0] + " " + All(xml, "posy")[0]);
+                // the seal written into the signature keeps its validity
+                string contact = Encoding.UTF8.GetString(Convert.FromBase64String(new PdfReader(signedPath).AcroFields.GetSignatureDictionary("Signature1").GetAsString(PdfName.CONTACTINFO).ToUnicodeString()));
+                Assert.Contains("<validEnd>2034-01-01 00:00:00</validEnd>", Encoding.UTF8.GetString(Convert.FromBase64String(All(contact, "seal")[0])));
                 // copies made with isRealSign 0 are only shown: they are in the form, but hold no signature
                 AcroFields af = new PdfReader(signedPath).AcroFields;
                 Assert.Equal(c.Fields, af.Fields.Count);
                 Assert.Equal(c.Extra.Contains("<isRealSign>1") ? c.Fields : 1, af.GetSignatureNames().Count);
             }
+        }
+
+        [Fact]
+        public void EachSealItemKeepsItsOwnSizeAndSignType()
+        {
+            TGPDFSign control = new TGPDFSign();
+            string signedPath = PdfFiles.TempPath("items.pdf");
+            string info = Info("<isRealSign>1</isRealSign>", Item(2, "1-2", 300, 300), Item(1, "3", 200, 200, "<width>80</width><height>80</height>"));
+            Assert.Equal("0 0 0", Sign(control, Pdf(3), signedPath, info));
+            string xml = control.GetPDFSignInfo(signedPath, "", 0, 0, 0);
+            Assert.Equal("Signature1_RMUL_0 Signature1_RMUL_0_R_QF_2 Signature1_RMUL_1", string.Join(" ", All(xml, "name")));
+            Assert.Equal("2 2 1", string.Join(" ", All(xml, "signType")));
+            // the seal without a size is scaled (120 * 0.78, 2 more on each side); the other takes its own
+            Assert.Equal("97.6 97.6 84", string.Join(" ", All(xml, "posw").Select(w => Math.Round(double.Parse(w), 1))));
         }
 
         [Fact]
@@ -175,6 +193,14 @@ namespace CaltaLio.Tests
             // shown 842 wide: the seal's right edge at 842 is the top of the unrotated page
             Assert.Equal(842, double.Parse(All(xml, "posy")[0]) + double.Parse(All(xml, "posh")[0]), 2);
             Assert.Equal(new[] { "1" }, All(xml, "verify"));
+
+            // a seal copied over cropped pages stands where the single seal stands, on every page
+            string copies = PdfFiles.TempPath("cropcopies.pdf"), single = PdfFiles.TempPath("cropsingle.pdf"), crop = Pdf(3, "/CropBox [50 60 545 782]");
+            Assert.Equal("0 0 0", Sign(control, crop, single, Info("", Item(1, "1", 300, 300))));
+            Assert.Equal("0 0 0", Sign(control, crop, copies, Info("<isRealSign>1</isRealSign>", Item(2, "1-3", 300, 300))));
+            string at = All(control.GetPDFSignInfo(single, "", 0, 0, 0), "posx")[0] + " " + All(control.GetPDFSignInfo(single, "", 0, 0, 0), "posy")[0];
+            xml = control.GetPDFSignInfo(copies, "", 0, 0, 0);
+            Assert.Equal(new[] { at, at, at }, All(xml, "posx").Zip(All(xml, "posy"), (x, y) => x + " " + y).ToArray());
         }
     }
 }

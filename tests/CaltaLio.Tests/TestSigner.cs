@@ -73,7 +73,7 @@ namespace CaltaLio.Tests
         public static string SealXmlB64(string name)
         {
             string xml = "<Seal><Header><ID>ES</ID><version>4</version><Vid>TG</Vid></Header><SealInfo><esID>1</esID><PropertyInfo><type>1</type><name>"
-                + name + "</name></PropertyInfo><PictrueInfo><type>png</type><data>" + Convert.ToBase64String(SealPng())
+                + name + "</name><validStart>2024-01-01 00:00:00</validStart><validEnd>2034-01-01 00:00:00</validEnd></PropertyInfo><PictrueInfo><type>png</type><data>" + Convert.ToBase64String(SealPng())
                 + "</data><width>120</width><height>120</height></PictrueInfo></SealInfo><SignInfo><cert>" + B64(RsaCert)
                 + "</cert><signatureAlgorithm>SHA256WithRSA</signatureAlgorithm><signData>AA==</signData></SignInfo></Seal>";
             return Convert.ToBase64String(Encoding.UTF8.GetBytes(xml));

@@ -10,11 +10,11 @@ namespace iTextSharp.text.pdf
 {
     public static class SimpleBookmark
     {
-        /// <summary>The bookmarks of the document; an empty list when it has none.</summary>
+        /// <summary>The bookmarks of the document; null when it has no outlines.</summary>
         public static IList<Dictionary<string, object>> GetBookmark(PdfReader reader)
         {
             PdfDictionary outlines = reader.Catalog.GetAsDict(PdfName.OUTLINES);
-            if (outlines == null) return new List<Dictionary<string, object>>();
+            if (outlines == null) return null;
             return ReadLevel(reader, outlines.GetAsDict(PdfName.FIRST), new HashSet<PdfDictionary>());
         }
 
