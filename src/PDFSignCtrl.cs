@@ -357,19 +357,16 @@ namespace CaltaLio
 
                     ret = area;
                 }else{
-                    string[] tmp_array = { "TGConfig.IsSignInPage == 0" };
-                    tgLog.logWrite(tmp_array);
+                    tgLog.logWrite("TGConfig.IsSignInPage == 0");
                 }
             } catch (Exception e) {
                 tgLog.logWrite(e);
             }
             if ( !checkPass && 1 == m_SignatureInfo.CheckSignArea )
             {
-                string[] tmp_array = { "pageNum: ", pageNum.ToString(),
+                tgLog.logWrite("pageNum: ", pageNum.ToString(),
                                            "\r\narea: ", area.Left.ToString(), ",", area.Right.ToString(), ",", area.Bottom.ToString(), ",", area.Top.ToString(),
-                                           "\r\nvisibleRect: ", visibleRect.Left.ToString(), ",", visibleRect.Right.ToString(), ",", visibleRect.Bottom.ToString(), ",", visibleRect.Top.ToString()
-                };
-                tgLog.logWrite(tmp_array);
+                                           "\r\nvisibleRect: ", visibleRect.Left.ToString(), ",", visibleRect.Right.ToString(), ",", visibleRect.Bottom.ToString(), ",", visibleRect.Top.ToString());
                 if (nErrCode.errorCode == TGErrorMsg.TG_OK.errorCode)
                 {
                     TGErrorMsg.ThrowErrMsg(TGErrorMsg.TG_SIGN_POS_OUTOFPAGE);

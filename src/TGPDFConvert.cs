@@ -318,8 +318,7 @@ namespace CaltaLio
             }
             catch (Exception ex)
             {
-                string[] log = new string[] { ex.Message };
-                tgLog.logWrite(log);
+                tgLog.logWrite(ex.Message);
                 errMsg = TGErrorMsg.TG_CONVERT_OT_PDF_FAILED;
             }
             finally

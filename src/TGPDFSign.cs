@@ -784,8 +784,7 @@ namespace CaltaLio
             XmlDocument xmlDoc = null;
             try
             {
-                string[] logStr = { "GetPDFSignInfo filePath:", filePath, ", xrefId:", xrefId.ToString(), ", iOnline:", iOnline.ToString(), ", fileType:", fileType.ToString() };
-                tgLog.logWrite(logStr);
+                tgLog.logWrite("GetPDFSignInfo filePath:", filePath, ", xrefId:", xrefId.ToString(), ", iOnline:", iOnline.ToString(), ", fileType:", fileType.ToString());
                 //如果设置xrefId为-1 支持集中式印章
                 ZJSTGetPDFSignInfoFlag = false;
                 if (-1 == xrefId)
@@ -876,8 +875,7 @@ namespace CaltaLio
                 {
                     XmlUtil.XmlSetErrorMsg(xmlDoc, err);
                     xmlString = XmlUtil.GetXmlDocString(xmlDoc);
-                    string[] log_4 = { "GetPDFSignInfo signInf:", xmlString };
-                    tgLog.logWrite(log_4);
+                    tgLog.logWrite("GetPDFSignInfo signInf:", xmlString);
 
                     if (null != pdfReader)
                     {
@@ -898,8 +896,7 @@ namespace CaltaLio
             PdfReader pdfReader = null;
             try
             {
-                string[] log_1 = { "GetPDFXrefIdType filePath:", filePath, ", xrefId:", xrefId.ToString() };
-                tgLog.logWrite(log_1);
+                tgLog.logWrite("GetPDFXrefIdType filePath:", filePath, ", xrefId:", xrefId.ToString());
                 pdfReader = GetPdfReader(filePath, password, TG_FILE_TYPE_PATH, false);
                 PdfObject objSig = pdfReader.GetPdfObject(xrefId);
                 if (null == objSig)
@@ -935,8 +932,7 @@ namespace CaltaLio
                     pdfReader.Close();
                 }
             }
-            string[] log_2 = { "GetPDFXrefIdType errMsg.errorCode:", err.errorCode.ToString() };
-            tgLog.logWrite(log_2);
+            tgLog.logWrite("GetPDFXrefIdType errMsg.errorCode:", err.errorCode.ToString());
             return err.errorCode;
         }
         private int CachePDFSignCtrl(PDFSignCtrl signCtrl)
@@ -978,8 +974,7 @@ namespace CaltaLio
             {
                 TGErrorMsg.LastError = TGErrorMsg.TG_OK;
 
-                string[] log_4 = { "LoadPDF filePath:", filePath };
-                tgLog.logWrite(log_4);
+                tgLog.logWrite("LoadPDF filePath:", filePath);
                 //如果PDF文档已经加载过
                 try
                 {
@@ -988,8 +983,7 @@ namespace CaltaLio
                         if (0 == kvPair.Value.GetFilePath().CompareTo(filePath))
                         {
                             kvPair.Value.Close();
-                            string[] logKv = { "LoadPDF Remove Key", kvPair.Key.ToString() };
-                            tgLog.logWrite(logKv);
+                            tgLog.logWrite("LoadPDF Remove Key", kvPair.Key.ToString());
                             m_PDFSignCtrl.Remove(kvPair.Key);
                         }
                     }
@@ -1018,8 +1012,7 @@ namespace CaltaLio
                 TGErrorMsg.GetErrorMsg(ex);
             }
 
-            string[] log_5 = { "LoadPDF nRes:", retCode.ToString() };
-            tgLog.logWrite(log_5);
+            tgLog.logWrite("LoadPDF nRes:", retCode.ToString());
             return retCode;
         }
 
@@ -1048,8 +1041,7 @@ namespace CaltaLio
             ErrorMsgData err = TGErrorMsg.TG_OK;
             try
             {
-                string[] log_1 = { "SetSignatureInfo:", pdfKey.ToString(), signatureInfo };
-                tgLog.logWrite(log_1);
+                tgLog.logWrite("SetSignatureInfo:", pdfKey.ToString(), signatureInfo);
                 if (!m_PDFSignCtrl.ContainsKey(pdfKey))
                 {
                     TGErrorMsg.ThrowErrMsg(TGErrorMsg.TG_INVALID_VALUE);
@@ -1065,8 +1057,7 @@ namespace CaltaLio
                 err = TGErrorMsg.GetErrorMsg(ex);
             }
 
-            string[] strLog = { "SetSignatureInfo:", err.errorCode.ToString() };
-            tgLog.logWrite(strLog);
+            tgLog.logWrite("SetSignatureInfo:", err.errorCode.ToString());
             return err.errorCode;
         }
 
@@ -1076,8 +1067,7 @@ namespace CaltaLio
             string hashDataBase64 = "";
             try
             {
-                string[] logStr = { "GetFileContentHash:", pdfKey.ToString(), hashOid };
-                tgLog.logWrite(logStr);
+                tgLog.logWrite("GetFileContentHash:", pdfKey.ToString(), hashOid);
                 if (!m_PDFSignCtrl.ContainsKey(pdfKey))
                 {
                     TGErrorMsg.ThrowErrMsg(TGErrorMsg.TG_INVALID_VALUE);
@@ -1089,8 +1079,7 @@ namespace CaltaLio
             {
                 TGErrorMsg.GetErrorMsg(ex);
             }
-            string[] logStr_1 = { "GetFileContentHash:", hashDataBase64 };
-            tgLog.logWrite(logStr_1);
+            tgLog.logWrite("GetFileContentHash:", hashDataBase64);
             return hashDataBase64;
         }
 
@@ -1100,8 +1089,7 @@ namespace CaltaLio
             ErrorMsgData err = TGErrorMsg.TG_OK;
             try
             {
-                string[] log_1 = { "AddSignData:", pdfKey.ToString(), signDataB64 };
-                tgLog.logWrite(log_1);
+                tgLog.logWrite("AddSignData:", pdfKey.ToString(), signDataB64);
                 if (!m_PDFSignCtrl.ContainsKey(pdfKey))
                 {
                     TGErrorMsg.ThrowErrMsg(TGErrorMsg.TG_INVALID_VALUE);
@@ -1112,8 +1100,7 @@ namespace CaltaLio
             {
                 err = TGErrorMsg.GetErrorMsg(ex);
             }
-            string[] strLog = { "AddSignData:", err.errorCode.ToString() };
-            tgLog.logWrite(strLog);
+            tgLog.logWrite("AddSignData:", err.errorCode.ToString());
             return err.errorCode;
         }
 
@@ -1122,8 +1109,7 @@ namespace CaltaLio
             ErrorMsgData err = TGErrorMsg.TG_OK;
             try
             {
-                string[] log_2 = { "SavePDFFile:", pdfKey.ToString(), filePath };
-                tgLog.logWrite(log_2);
+                tgLog.logWrite("SavePDFFile:", pdfKey.ToString(), filePath);
                 if (!m_PDFSignCtrl.ContainsKey(pdfKey))
                 {
                     TGErrorMsg.ThrowErrMsg(TGErrorMsg.TG_INVALID_VALUE);
@@ -1139,8 +1125,7 @@ namespace CaltaLio
             {
                 err = TGErrorMsg.GetErrorMsg(ex);
             }
-            string[] strLog2 = { "SavePDFFile:", err.errorCode.ToString() };
-            tgLog.logWrite(strLog2);
+            tgLog.logWrite("SavePDFFile:", err.errorCode.ToString());
             return err.errorCode;
         }
 
@@ -1150,8 +1135,7 @@ namespace CaltaLio
             ErrorMsgData err = TGErrorMsg.TG_OK;
             try
             {
-                string[] log_3 = { "ClosePDFFile:", pdfKey.ToString() };
-                tgLog.logWrite(log_3);
+                tgLog.logWrite("ClosePDFFile:", pdfKey.ToString());
                 //释放DLL中的空间
                 if (0 < m_PDFSignCtrl.Count)
                 {
@@ -1186,8 +1170,7 @@ namespace CaltaLio
                 //强行释放内存空间
                 System.GC.Collect();
             }
-            string[] log_4 = { "ClosePDFFile:", err.errorCode.ToString() };
-            tgLog.logWrite(log_4);
+            tgLog.logWrite("ClosePDFFile:", err.errorCode.ToString());
             return err.errorCode;
         }
         //设置时间戳服务器 tsa的形式进行处理
@@ -1198,8 +1181,7 @@ namespace CaltaLio
             m_TsaClient = null;
             if (!string.IsNullOrEmpty(tsaUrl))
             {
-                string[] log_1 = { "SetTimeStamp, tsaUrl:", tsaUrl, "username:", username, "digestAlgorithm:", digestAlgorithm, "isForce:", isForce.ToString() };
-                tgLog.logWrite(log_1);
+                tgLog.logWrite("SetTimeStamp, tsaUrl:", tsaUrl, "username:", username, "digestAlgorithm:", digestAlgorithm, "isForce:", isForce.ToString());
 
                 string algorithm = "SHA-1";
                 if (!string.IsNullOrEmpty(digestAlgorithm))
@@ -1225,8 +1207,7 @@ namespace CaltaLio
                     m_isTsaForce = isForce == 0 ? false : true;
                 }
             }
-            string[] log_2 = { "SetTimeStamp nRes:", nRes.ToString() };
-            tgLog.logWrite(log_2);
+            tgLog.logWrite("SetTimeStamp nRes:", nRes.ToString());
             return nRes;
         }
         // 搜索关键字
@@ -1242,8 +1223,7 @@ namespace CaltaLio
             PdfReader pdfReader = null;
             try
             {
-                string[] log_1 = { "SearchKeyword filePath:", filePath, "keyWord:", keyWord,"ignoreCase:", ignoreCase.ToString() };
-                tgLog.logWrite(log_1);
+                tgLog.logWrite("SearchKeyword filePath:", filePath, "keyWord:", keyWord,"ignoreCase:", ignoreCase.ToString());
                 pdfReader = GetPdfReader(filePath, password, TG_FILE_TYPE_PATH, false);
                 xmlString = PdfHelper.SearchKeyword(pdfReader, keyWord, ignoreCase);
             }
@@ -1258,8 +1238,7 @@ namespace CaltaLio
                     pdfReader.Close();
                 }
             }
-            string[] log_2 = { "SearchKeyword:", xmlString };
-            tgLog.logWrite(log_2);
+            tgLog.logWrite("SearchKeyword:", xmlString);
             return xmlString;
         }
         /*方法名：TG_DeleteSignature
@@ -1282,8 +1261,7 @@ namespace CaltaLio
             PdfReader pdfReader = null;
             try
             {
-                string[] log_1 = { "DeleteSignature filePath:", filePath, ", xrefId:", xrefId.ToString(), ", despFilePath", despFilePath, ", delLevel", delLevel.ToString() };
-                tgLog.logWrite(log_1);
+                tgLog.logWrite("DeleteSignature filePath:", filePath, ", xrefId:", xrefId.ToString(), ", despFilePath", despFilePath, ", delLevel", delLevel.ToString());
                 if (0 > delLevel || DEL_SIGNATURE_LEVEL_3 < delLevel)
                 {
                     TGErrorMsg.ThrowErrMsg(TGErrorMsg.TG_INVALID_VALUE);
@@ -1379,8 +1357,7 @@ namespace CaltaLio
                 }
             }
 
-            string[] log_2 = { "DeleteSignature:", err.errorCode.ToString() };
-            tgLog.logWrite(log_2);
+            tgLog.logWrite("DeleteSignature:", err.errorCode.ToString());
             return err.errorCode;
         }
         private int GetConvFileTypeBySuffix(string srcFilePath)
@@ -1533,8 +1510,7 @@ namespace CaltaLio
             bool isOutFileEmpty = false;
             try
             {
-                string[] log_5 = { "filePath:", filePath, "wmInfo:", wmInfo, "pages:", pages, "posX:", posX, "posX:", posY, "isOverContent:", isOverContent.ToString() };
-                tgLog.logWrite(log_5);
+                tgLog.logWrite("filePath:", filePath, "wmInfo:", wmInfo, "pages:", pages, "posX:", posX, "posX:", posY, "isOverContent:", isOverContent.ToString());
                 pdfReader = GetPdfReader(filePath, password);
                 XmlDocument xmlDoc = new XmlDocument();
                 xmlDoc.XmlResolver = null;
@@ -1698,8 +1674,7 @@ namespace CaltaLio
             XmlDocument xmlDoc = null;
             try
             {
-                string[] log_1 = { "GetPDFLastSignature filePath:", filePath };
-                tgLog.logWrite(log_1);
+                tgLog.logWrite("GetPDFLastSignature filePath:", filePath);
                 xmlDoc = XmlUtil.CreateXmlDoc("GetPDFLastSignatureRes");
                 pdfReader = GetPdfReader(filePath, password, TG_FILE_TYPE_PATH, false);
                 if (null == pdfReader.AcroForm)
@@ -1798,8 +1773,7 @@ namespace CaltaLio
                 {
                     XmlUtil.XmlSetErrorMsg(xmlDoc, err);
                     xmlString = XmlUtil.GetXmlDocString(xmlDoc);
-                    string[] log_4 = { "GetPDFLastSignature:", xmlString };
-                    tgLog.logWrite(log_4);
+                    tgLog.logWrite("GetPDFLastSignature:", xmlString);
 
                     if (null != pdfReader)
                     {
@@ -2080,8 +2054,7 @@ namespace CaltaLio
             XmlDocument xmlDoc = null;
             try
             {
-                string[] log_1 = { "GetPDFBookmark filePath:", filePath };
-                tgLog.logWrite(log_1);
+                tgLog.logWrite("GetPDFBookmark filePath:", filePath);
                 xmlDoc = XmlUtil.CreateXmlDoc("GetPDFBookmarkRes");
                 pdfReader = GetPdfReader(filePath, password, TG_FILE_TYPE_PATH, false);
                 IList<System.Collections.Generic.Dictionary<string, object>> list = SimpleBookmark.GetBookmark(pdfReader);
@@ -2108,8 +2081,7 @@ namespace CaltaLio
                 {
                     XmlUtil.XmlSetErrorMsg(xmlDoc, err);
                     xmlString = XmlUtil.GetXmlDocString(xmlDoc);
-                    string[] log_4 = { "GetPDFLastSignature:", xmlString };
-                    tgLog.logWrite(log_4);
+                    tgLog.logWrite("GetPDFLastSignature:", xmlString);
 
                     if (null != pdfReader)
                     {
