@@ -214,13 +214,13 @@ namespace CaltaLio
                 {
                     errMsg = GetApplication(appProgIDList[i], ref appType, ref appObj);
 
-                    if (errMsg.errorCode == 0)
+                    if (errMsg.errorCode == TGErrorMsg.TG_OK.errorCode)
                     {
                         break;
                     }
                 }
 
-                if (errMsg.errorCode == 0)
+                if (errMsg.errorCode == TGErrorMsg.TG_OK.errorCode)
                 {
                     errMsg = TGPDFConvert.ConvertPDFByWordApp(srcFilePath, pdfFilePath, ref appType, ref appObj);
                 }
@@ -339,7 +339,7 @@ namespace CaltaLio
         {
             using (FileStream outStream = new FileStream(fileNameNew, FileMode.Create))
             {
-                PdfReader reader = TGPDFSign.GetPdfReader(fileNameExisting, password, 0, false);
+                PdfReader reader = TGPDFSign.GetPdfReader(fileNameExisting, password, TGPDFSign.TG_FILE_TYPE_PATH, false);
                 try
                 {
                     PdfStamper stamper = new PdfStamper(reader, outStream);
@@ -371,7 +371,7 @@ namespace CaltaLio
 
                 PDFFormFaltenting(srcFilePath, password, tempPDF);
 
-                srcReader = TGPDFSign.GetPdfReader(tempPDF, password, 0, true);
+                srcReader = TGPDFSign.GetPdfReader(tempPDF, password, TGPDFSign.TG_FILE_TYPE_PATH, true);
                 FileStream stream = new FileStream(pdfFilePath, FileMode.Create, FileAccess.Write, FileShare.ReadWrite);
 
                 int page = 1;
@@ -529,13 +529,13 @@ namespace CaltaLio
                 {
                     errMsg = GetApplication(appProgIDList[i], ref appType, ref appObj);
 
-                    if (errMsg.errorCode == 0)
+                    if (errMsg.errorCode == TGErrorMsg.TG_OK.errorCode)
                     {
                         break;
                     }
                 }
 
-                if (errMsg.errorCode == 0)
+                if (errMsg.errorCode == TGErrorMsg.TG_OK.errorCode)
                 {
                     errMsg = TGPDFConvert.ConvertPDFByExcelApp(srcFilePath, pdfFilePath, ref appType, ref appObj);
                 }
@@ -681,13 +681,13 @@ namespace CaltaLio
                 {
                     errMsg = GetApplication(appProgIDList[i], ref appType, ref appObj);
 
-                    if (errMsg.errorCode == 0)
+                    if (errMsg.errorCode == TGErrorMsg.TG_OK.errorCode)
                     {
                         break;
                     }
                 }
 
-                if (errMsg.errorCode == 0)
+                if (errMsg.errorCode == TGErrorMsg.TG_OK.errorCode)
                 {
                     errMsg = TGPDFConvert.ConvertPDFByPPTApp(srcFilePath, pdfFilePath, ref appType, ref appObj);
                 }

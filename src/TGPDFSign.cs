@@ -507,8 +507,8 @@ namespace CaltaLio
                         signInfo.IsCovertWholeDoc = true;
                     }
                     X509Certificate cert = pk.SigningCertificate;
-                    signInfo.CertCN = CertHelper.GetCertInfo(cert, 23L);
-                    signInfo.CertSN = CertHelper.GetCertInfo(cert, 2L);
+                    signInfo.CertCN = CertHelper.GetCertInfo(cert, CertHelper.SGD_GET_CERT_SUBJECT_CN);
+                    signInfo.CertSN = CertHelper.GetCertInfo(cert, CertHelper.SGD_GET_CERT_SERIAL);
                     signInfo.CertB64 = Convert.ToBase64String(cert.GetEncoded());
                     signInfo.SignDate = pk.SignDate.ToString();
                     signInfo.SignId = pk.Reason;
@@ -815,7 +815,7 @@ namespace CaltaLio
                     fieldInformation = fields[index];
                     string signatureName = fieldInformation.Name;
                     Int32 fieldType = af.GetFieldType(signatureName);
-                    if (7 != fieldType)
+                    if (AcroFields.FIELD_TYPE_SIGNATURE != fieldType)
                     {
                         continue;
                     }
@@ -1262,7 +1262,7 @@ namespace CaltaLio
             try
             {
                 tgLog.logWrite("DeleteSignature filePath:", filePath, ", xrefId:", xrefId.ToString(), ", despFilePath", despFilePath, ", delLevel", delLevel.ToString());
-                if (0 > delLevel || DEL_SIGNATURE_LEVEL_3 < delLevel)
+                if (DEL_SIGNATURE_LEVEL_0 > delLevel || DEL_SIGNATURE_LEVEL_3 < delLevel)
                 {
                     TGErrorMsg.ThrowErrMsg(TGErrorMsg.TG_INVALID_VALUE);
                 }
@@ -1463,7 +1463,7 @@ namespace CaltaLio
 
                 if (err.errorCode == (Int32)TGErrorMsg.TG_OK.errorCode)
                 {
-                    pdfReader = GetPdfReader(pdfFilePath, "", 0, false);
+                    pdfReader = GetPdfReader(pdfFilePath, "", TG_FILE_TYPE_PATH, false);
                 }
             }
             catch (Exception ex)
@@ -1731,8 +1731,8 @@ namespace CaltaLio
                     if (!hadWrited2xml)
                     {
                         string certString = af.GetSignCertB64(signatureName);
-                        string userName = CertHelper.GetCertInfo(certString, 23L);
-                        string userId = CertHelper.GetCertInfo(certString, 2L);
+                        string userName = CertHelper.GetCertInfo(certString, CertHelper.SGD_GET_CERT_SUBJECT_CN);
+                        string userId = CertHelper.GetCertInfo(certString, CertHelper.SGD_GET_CERT_SERIAL);
                         XmlUtil.AddNode(xmlDoc, xmlLastSig, "certcn", userName);
                         XmlUtil.AddNode(xmlDoc, xmlLastSig, "certsn", userId);
                         XmlUtil.AddNode(xmlDoc, xmlLastSig, "certb64", certString);

@@ -22,7 +22,7 @@ namespace CaltaLio
                     if (File.Exists(lastLogFile))
                     {
                         FileInfo fileInfo = new FileInfo(lastLogFile);
-                        if (fileInfo.Length > 10485760L)
+                        if (fileInfo.Length > maxFileSize)
                         {
                             string bakFile = TGUtils.TempPath +
                                 "\\CaltaLio_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".log";
@@ -30,7 +30,7 @@ namespace CaltaLio
                             string delFileNameFilter = "CaltaLio_*.log";
                             DirectoryInfo dirInfo = new DirectoryInfo(TGUtils.TempPath);
                             FileInfo[] logFileList = dirInfo.GetFiles(delFileNameFilter);
-                            int delFileCount = logFileList.Length - 3;
+                            int delFileCount = logFileList.Length - maxFileCount;
                             for (int i = 0; i < delFileCount; i++)
                             {
                                 File.Delete(TGUtils.TempPath + "\\" + logFileList[i].Name);
@@ -63,7 +63,7 @@ namespace CaltaLio
                     if (File.Exists(lastLogFile))
                     {
                         FileInfo fileInfo = new FileInfo(lastLogFile);
-                        if (fileInfo.Length > 10485760L)
+                        if (fileInfo.Length > maxFileSize)
                         {
                             File.Delete(lastLogFile);
                         }
