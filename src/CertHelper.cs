@@ -131,7 +131,7 @@ namespace CaltaLio
                 if (oX509Cert != null)
                 {
                     X509CertificateParser oCertParser = new X509CertificateParser();
-                    cert = (Org.BouncyCastle.X509.X509Certificate)oCertParser.ReadCertificate(oX509Cert.RawData);
+                    cert = oCertParser.ReadCertificate(oX509Cert.RawData);
                 }
             }
             catch (Exception ex)
@@ -191,7 +191,7 @@ namespace CaltaLio
                     while (CertEnumerator.MoveNext())
                     {
                         System.Security.Cryptography.X509Certificates.X509Certificate2 tmpCert = CertEnumerator.Current;
-                        Org.BouncyCastle.X509.X509Certificate pCertTmp = (Org.BouncyCastle.X509.X509Certificate)oCertParser.ReadCertificate(tmpCert.RawData);
+                        Org.BouncyCastle.X509.X509Certificate pCertTmp = oCertParser.ReadCertificate(tmpCert.RawData);
                         if (pCertTmp.Equals(cert))
                         {
                             pCert = tmpCert;

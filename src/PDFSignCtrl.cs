@@ -764,7 +764,7 @@ namespace CaltaLio
                 if (yu > 0)
                 {
                     realSealCount++;
-                    int minJian = (int)((20 - yu) / realSealCount);
+                    int minJian = (20 - yu) / realSealCount;
                     double d = (20 - yu) / (double)realSealCount;
                     if (d - minJian >= 0.5)
                     {

@@ -10,7 +10,6 @@ namespace CaltaLio
         /// <param name="errMsg"></param>
         public static void ThrowErrMsg(ErrorMsgData errMsg)
         {
-            string errcode = errMsg.ToString();
             string str = errMsgHead + strSplit + errMsg.errorCode + strSplit + errMsg.errorMsg;
             TGErrorMsg.LastError = errMsg;
             throw new Exception(str);

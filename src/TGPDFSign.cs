@@ -524,7 +524,7 @@ namespace CaltaLio
                             IX509Store x509s = pk.TimeStampToken.GetCertificates("COLLECTION");
                             foreach (X509Certificate tmp in x509s.GetMatches(null))
                             {
-                                X509CertStoreSelector selector = (X509CertStoreSelector)signerId;
+                                X509CertStoreSelector selector = signerId;
                                 if (selector.Issuer.Equivalent(tmp.IssuerDN)
                                     && selector.SerialNumber.Equals(tmp.SerialNumber))
                                 {
@@ -577,7 +577,7 @@ namespace CaltaLio
                         }
                     }
 
-                    bool isVerify = !(!signInfo.IsSignatureVerify || !signInfo.IsCovertWholeDoc || 0 != iSESVerifyRes);
+                    bool isVerify = signInfo.IsSignatureVerify && signInfo.IsCovertWholeDoc && 0 == iSESVerifyRes;
                     signInfo.Verify = isVerify ? 1 : 0;
                 }
                 else
@@ -633,7 +633,7 @@ namespace CaltaLio
                         if (0 == fin.Name.CompareTo(realSignName))
                         {
                             subRealSignValueObj = GetSignValueObj(fin);
-                            subRealSignXrefId = ((PdfIndirectReference)fin.Ref).Number;
+                            subRealSignXrefId = fin.Ref.Number;
                             break;
                         }
                     }
@@ -697,7 +697,7 @@ namespace CaltaLio
             for (int index = 0; index < fields.Count; index++)
             {
                 fieldInformation = fields[index];
-                int fieldIndex = ((iTextSharp.text.pdf.PdfIndirectReference)fieldInformation.Ref).Number;
+                int fieldIndex = fieldInformation.Ref.Number;
                 if (xrefId == fieldIndex)
                 {
                     signatureName = fieldInformation.Name;
@@ -820,7 +820,7 @@ namespace CaltaLio
                         continue;
                     }
 
-                    int fieldIndex = ((iTextSharp.text.pdf.PdfIndirectReference)fieldInformation.Ref).Number;
+                    int fieldIndex = fieldInformation.Ref.Number;
                     if (0 == xrefId || xrefId == fieldIndex)
                     {
                         if (!signInfoDic.ContainsKey(signatureName))
@@ -1461,7 +1461,7 @@ namespace CaltaLio
                         break;
                 }
 
-                if (err.errorCode == (Int32)TGErrorMsg.TG_OK.errorCode)
+                if (err.errorCode == TGErrorMsg.TG_OK.errorCode)
                 {
                     pdfReader = GetPdfReader(pdfFilePath, "", TG_FILE_TYPE_PATH, false);
                 }
@@ -1524,7 +1524,7 @@ namespace CaltaLio
 
                 //create pdf image
                 iTextSharp.text.Image waterMarkPic = iTextSharp.text.Image.GetInstance(sealImage, System.Drawing.Imaging.ImageFormat.Png);
-                waterMarkPic.RotationDegrees = (float)waterMarkObj.Rotate;
+                waterMarkPic.RotationDegrees = waterMarkObj.Rotate;
 
                 float fX = 0;
                 float fY = 0;
@@ -1742,7 +1742,7 @@ namespace CaltaLio
 
                     //添加一个印章域的信息
                     //签名Ref
-                    signInfo.XrefId = ((iTextSharp.text.pdf.PdfIndirectReference)fieldInformation.Ref).Number;
+                    signInfo.XrefId = fieldInformation.Ref.Number;
                     signInfo.Name = signatureName;
                     //支持多印章
                     if (isMultiSeal)
@@ -1898,17 +1898,17 @@ namespace CaltaLio
             FileStream tmpPdf = new FileStream(tmpFile, FileMode.Create, FileAccess.Write, FileShare.ReadWrite);
             //pdfstamper不能实现整合文档，只能写新的writer,但是用这种方式新生成的文档pagesize要重新设置
             int pageNum = 1;
-            document = new Document((Rectangle)reader.GetPageSizeWithRotation(pageNum));
+            document = new Document(reader.GetPageSizeWithRotation(pageNum));
             writer = PdfWriter.GetInstance(document, tmpPdf);
-            writer.CropBoxSize = (Rectangle)reader.GetCropBox(pageNum);
+            writer.CropBoxSize = reader.GetCropBox(pageNum);
             document.Open();
             PdfContentByte cb = writer.DirectContent;
             int pageCount = reader.NumberOfPages;
             for (pageNum = 1; pageNum <= pageCount; pageNum++)
             {
-                Rectangle psize = (Rectangle)reader.GetPageSizeWithRotation(pageNum);
+                Rectangle psize = reader.GetPageSizeWithRotation(pageNum);
                 document.SetPageSize(psize);
-                writer.CropBoxSize = (Rectangle)reader.GetCropBox(pageNum);
+                writer.CropBoxSize = reader.GetCropBox(pageNum);
                 document.NewPage();
                 PdfImportedPage page = writer.GetImportedPage(reader, pageNum);
                 //按页面旋转角度导入页面内容

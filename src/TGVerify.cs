@@ -185,26 +185,22 @@ namespace CaltaLio
                 // The seal element is re-encoded and loaded into SESeal only to add its details to
                 // the XML. The native call below receives its own DER encoding separately.
                 CaltaLio.seal.SESeal seal = new CaltaLio.seal.SESeal();
-                seal.LoadByAsn1(((Asn1Encodable)certsInfos).GetEncoded());
+                seal.LoadByAsn1(certsInfos.GetEncoded());
                 signInfo += seal.GetXMLStr(false);
 
                 // These are the raw inputs to OES_Verify: the seal element's DER bytes, the
                 // document property's unconverted octets, the OID as UTF-8 text, and the time
                 // value.
-                byte[] certList = ((Asn1Encodable)certsInfos).GetDerEncoded();
+                byte[] certList = certsInfos.GetDerEncoded();
                 byte[] docProperty = docIdentify.GetOctets();
                 byte[] signMethod = Encoding.UTF8.GetBytes(signMethodArrayDer.Id);
                 // The newer layout passes the complete DER encoding of the GeneralizedTime, with
                 // tag and length. The older layout passes only the BIT STRING's content bytes.
-                byte[] signDateTime = isV5 ? ((Asn1Encodable)(DerGeneralizedTime)signDate).GetDerEncoded() : ((DerBitString)signDate).GetBytes();
+                byte[] signDateTime = isV5 ? signDate.GetDerEncoded() : ((DerBitString)signDate).GetBytes();
 
                 //获取oes.dll路径
-                string oesDllPath = "";
-                string oesDllFullName = "";
-
-                oesDllPath = TGUtils.DllPath + @"\plugins\seal\tgoes";
-
-                oesDllFullName = oesDllPath + "\\oes.dll";
+                string oesDllPath = TGUtils.DllPath + @"\plugins\seal\tgoes";
+                string oesDllFullName = oesDllPath + "\\oes.dll";
 
 
                 // The existence check uses the folder of this assembly. A missing plug-in returns
