@@ -103,7 +103,7 @@ namespace CaltaLio
             return ret;
         }
         private int CreateSignStamper() {
-            int out_ret = 0;
+            int ret = 0;
             // 创建输出流
             m_StreamOutput = TGUtils.CreateFileStream(null);
 
@@ -192,7 +192,7 @@ namespace CaltaLio
             //true，会设置acroFieldName对应Annotation的外观，PreClose中会调用CreateAppearance，与之相同（不同进程看不同cache时，CreateAppearance会让文件更大）
             sap.Acro6Layers = true;
 
-            return out_ret;
+            return ret;
         }
 
         /// <summary>
@@ -688,20 +688,20 @@ namespace CaltaLio
                         firstPageSize = pageRect;
                     }
                 }
-                Rectangle area2 = CheckAndUpdateSignPos(area, m_PDFReader, pageNum);
-                if (0 == k || firstRotation != rotation || !area2.Equals(area))
+                Rectangle checkedArea = CheckAndUpdateSignPos(area, m_PDFReader, pageNum);
+                if (0 == k || firstRotation != rotation || !checkedArea.Equals(area))
                 { // rotation该方式与不同页面尺寸的PDF不兼容 或 用于矫正area坐标
                     firstRotation = rotation;
                     isSetVisibleSignature = true;
                 }
                 if (isSetVisibleSignature)
                 {
-                    sap.SetVisibleSignature(area2, pageNum, null);
+                    sap.SetVisibleSignature(checkedArea, pageNum, null);
                     sap.SignatureGraphic = sealImage;
-                    sap.SignatureGraphic.SetAbsolutePosition(area2.Left, area2.Bottom);
+                    sap.SignatureGraphic.SetAbsolutePosition(checkedArea.Left, checkedArea.Bottom);
                     sap.SignatureGraphicGState = m_SignatureInfo.SealGState;
                 }
-                PdfFormField signatureField = SetSignatureField(writer, refSig, sap, area2, pageNum, fieldName, false);
+                PdfFormField signatureField = SetSignatureField(writer, refSig, sap, checkedArea, pageNum, fieldName, false);
                 AddPdfFormField(signatureField, pageNum);
             }
         }
@@ -721,7 +721,7 @@ namespace CaltaLio
             for (int k = index; k < fieldPosList.Count; k++)
             {
                 int pageNum = fieldPosList[k].page;
-                Rectangle area3 = fieldPosList[k].position;
+                Rectangle keywordArea = fieldPosList[k].position;
                 bool isSetVisibleSignature = false;
                 if (0 == k || firstRotation != m_PdfStamper.Reader.GetPageRotation(pageNum))
                 { // rotation该方式与不同页面尺寸的PDF不兼容 或 用于矫正area坐标
@@ -730,13 +730,13 @@ namespace CaltaLio
                 }
                 if (isSetVisibleSignature)
                 {
-                    sap.SetVisibleSignature(area3, pageNum, null);
+                    sap.SetVisibleSignature(keywordArea, pageNum, null);
                     sap.SignatureGraphic = sealImage;
-                    sap.SignatureGraphic.SetAbsolutePosition(area3.Left, area3.Bottom);
+                    sap.SignatureGraphic.SetAbsolutePosition(keywordArea.Left, keywordArea.Bottom);
                     sap.SignatureGraphicGState = m_SignatureInfo.SealGState;
                 }
                 string name = fieldName + RMUL_FIELD_NAME + k.ToString();
-                PdfFormField signatureField = SetSignatureField(writer, refSig, sap, area3, pageNum, name, false);
+                PdfFormField signatureField = SetSignatureField(writer, refSig, sap, keywordArea, pageNum, name, false);
                 AddPdfFormField(signatureField, pageNum);
             }
         }
@@ -790,8 +790,8 @@ namespace CaltaLio
             PdfReader reader = m_PdfStamper.Reader;
             PdfWriter writer = m_PdfStamper.Writer;
             PdfIndirectReference refSig = writer.PdfIndirectReference;
-            int jj = index;
-            Rectangle area4 = null;
+            int pageIndex = index;
+            Rectangle pageArea = null;
             for (int i = 1; i <= realSealCount; i++)
             {
                 int startPos = 0;
@@ -807,15 +807,15 @@ namespace CaltaLio
                 }
                 for (; startPos < endPos; startPos++)
                 {
-                    int pageNum = pageNums[jj];
-                    jj++;
-                    area4 = m_SignatureInfo.GetSealArea(m_PDFReader, pageNum, endPos, signListItem);
-                    area4 = CheckAndUpdateSignPos(area4, m_PDFReader, pageNum);
-                    sap.SetVisibleSignature(area4, pageNum, null);
+                    int pageNum = pageNums[pageIndex];
+                    pageIndex++;
+                    pageArea = m_SignatureInfo.GetSealArea(m_PDFReader, pageNum, endPos, signListItem);
+                    pageArea = CheckAndUpdateSignPos(pageArea, m_PDFReader, pageNum);
+                    sap.SetVisibleSignature(pageArea, pageNum, null);
                     sap.SignatureGraphic = sealImages[startPos];
-                    sap.SignatureGraphic.SetAbsolutePosition(area4.Left, area4.Bottom);
+                    sap.SignatureGraphic.SetAbsolutePosition(pageArea.Left, pageArea.Bottom);
                     sap.SignatureGraphicGState = m_SignatureInfo.SealGState;
-                    PdfFormField signatureField = SetSignatureField(writer, refSig, sap, area4, pageNum, fieldName, false);
+                    PdfFormField signatureField = SetSignatureField(writer, refSig, sap, pageArea, pageNum, fieldName, false);
                     AddPdfFormField(signatureField, pageNum);
                 }
             }
@@ -922,17 +922,17 @@ namespace CaltaLio
                 X509CertificateParser certFormat = new X509CertificateParser();
                 ICollection<X509Certificate> chain = new X509Certificate[] { certFormat.ReadCertificate(nssCert) };
 
-                byte[] byte_authenticatedAttributeBytes;
+                byte[] authenticatedAttributeBytes;
 
                 //字节数据  公钥类型 摘要算法 是否打印一个信息
                 m_PdfPkcs7 = new PdfPKCS7(null, chain, hashAlgorithm, false);
                 
                 //4、获取数字签名属性信息（PKCS7标准）
                 //  --返回被PKCS7序列化后的SignedAttributes，该方法与Adobe的密码学接口兼容
-                byte_authenticatedAttributeBytes = m_PdfPkcs7.getAuthenticatedAttributeBytes(hash, m_PdfStamper.SignatureAppearance.SignDate, ocsp, crlBytes, this.sigtype);
+                authenticatedAttributeBytes = m_PdfPkcs7.getAuthenticatedAttributeBytes(hash, m_PdfStamper.SignatureAppearance.SignDate, ocsp, crlBytes, this.sigtype);
                 
                 //将取得的数字签章属性值加以 BASE64编码 返回
-                this.m_HashInfB64 = Convert.ToBase64String(byte_authenticatedAttributeBytes);
+                this.m_HashInfB64 = Convert.ToBase64String(authenticatedAttributeBytes);
             }
             return this.m_HashInfB64;
         }
@@ -962,7 +962,7 @@ namespace CaltaLio
             {
                 encodedSig = Convert.FromBase64String(signDataB64);
             }
-            PdfString _PdfString = null;
+            PdfString contentsString = null;
             byte[] dataPKCS7 = null;
             if (!m_SignatureInfo.IsPDFP7 )
             {// SM2不支持PDF P7标准，不是采用标注标注签章，是采用填充固定长度字符串后进行替换
@@ -983,20 +983,20 @@ namespace CaltaLio
                     }
                 }
             }
-            int 预留空间大小 = EstimatedSize();
+            int reservedSize = EstimatedSize();
             if (EstimatedSize() < dataPKCS7.Length) {
                 TGErrorMsg.ThrowErrMsg(TGErrorMsg.TG_NOT_ENOUGH_SPACE);
             }
 
-            byte[] paddedSig = new byte[预留空间大小];
+            byte[] paddedSig = new byte[reservedSize];
             System.Array.Copy(dataPKCS7, 0, paddedSig, 0, dataPKCS7.Length);
 
             
-            _PdfString = new PdfString(paddedSig);
+            contentsString = new PdfString(paddedSig);
             
-            _PdfString = _PdfString.SetHexWriting(true);
+            contentsString = contentsString.SetHexWriting(true);
             PdfDictionary paddedDictionary = new PdfDictionary();
-            paddedDictionary.Put(PdfName.CONTENTS, _PdfString);
+            paddedDictionary.Put(PdfName.CONTENTS, contentsString);
             m_PdfStamper.SignatureAppearance.Close(paddedDictionary);
             
             this.m_CurrentStep = STEP_3_AddSignDataSuccess;
@@ -1022,11 +1022,11 @@ namespace CaltaLio
                 filePath = this.m_PDFFilePath;// tmp_path (文件路径)
             }
             // 如果使用 PdfStamper,FileStream不能改变已存在文件，无法输出到已存在文件,新签名时,就没法覆盖掉原来的文件
-            string tmp_file_path = ((FileStream)m_StreamOutput).Name;
+            string tmpFilePath = ((FileStream)m_StreamOutput).Name;
 
             TGUtils.CheckFileWritePower(filePath, true, false);
             // 这个地方是个容易出错的地方,在WIN7 64位机下已存在文件无法被覆盖
-            TGUtils.FileCopy(tmp_file_path, filePath, true);
+            TGUtils.FileCopy(tmpFilePath, filePath, true);
             return nErrCode;
         }
 

@@ -53,9 +53,9 @@ namespace CaltaLio
             if (!String.IsNullOrEmpty(keyWordPos))
             {
                 string[] strPos = keyWordPos.Split('|');
-                foreach (string i in strPos)
+                foreach (string keywordPos in strPos)
                 {
-                    string[] strSplit = i.Split(',');
+                    string[] strSplit = keywordPos.Split(',');
 
                     KeywordPosition pos = new KeywordPosition();
                     pos.pageNum = Convert.ToInt32(strSplit[0]);

@@ -77,10 +77,10 @@ namespace CaltaLio
                     pageInfoDoc.LoadXml(pageInfo);
                     root = pageInfoDoc.DocumentElement;
 
-                    string type = XmlUtil.GetElementText(root, "type");
+                    string text = XmlUtil.GetElementText(root, "type");
                     // Only the exact text "1" is accepted as the page type.
-                    if (string.IsNullOrEmpty(type)
-                        || type.CompareTo(PAGE_INFO_TYPE_PIC.ToString()) != 0)
+                    if (string.IsNullOrEmpty(text)
+                        || text.CompareTo(PAGE_INFO_TYPE_PIC.ToString()) != 0)
                     {
                         TGErrorMsg.ThrowErrMsg(TGErrorMsg.TG_INVALID_VALUE);
                     }
@@ -99,22 +99,22 @@ namespace CaltaLio
 
                     // Width and height are read before the margins, so the margin check below uses
                     // this page's size and not only the document default.
-                    type = XmlUtil.GetElementText(objPic, "pageWidth");
-                    if (!string.IsNullOrEmpty(type))
+                    text = XmlUtil.GetElementText(objPic, "pageWidth");
+                    if (!string.IsNullOrEmpty(text))
                     {
-                        this.pageWidth = (float)Convert.ToDouble(type);
+                        this.pageWidth = (float)Convert.ToDouble(text);
                     }
 
-                    type = XmlUtil.GetElementText(objPic, "pageHeight");
-                    if (!string.IsNullOrEmpty(type))
+                    text = XmlUtil.GetElementText(objPic, "pageHeight");
+                    if (!string.IsNullOrEmpty(text))
                     {
-                        this.pageHeight = (float)Convert.ToDouble(type);
+                        this.pageHeight = (float)Convert.ToDouble(text);
                     }
 
-                    type = XmlUtil.GetElementText(objPic, "scaleType");
-                    if (!string.IsNullOrEmpty(type))
+                    text = XmlUtil.GetElementText(objPic, "scaleType");
+                    if (!string.IsNullOrEmpty(text))
                     {
-                        this.picScaleType = Convert.ToInt32(type);
+                        this.picScaleType = Convert.ToInt32(text);
                         if (PIC_SCALE_EQUAL != picScaleType
                             && PIC_SCALE_STRETCH != picScaleType)
                         {
@@ -122,22 +122,22 @@ namespace CaltaLio
                         }
                     }
 
-                    type = XmlUtil.GetElementText(objPic, "rotate");
-                    if (!string.IsNullOrEmpty(type))
+                    text = XmlUtil.GetElementText(objPic, "rotate");
+                    if (!string.IsNullOrEmpty(text))
                     {
-                        this.picRotate = Convert.ToInt32(type);
+                        this.picRotate = Convert.ToInt32(text);
                         if (0 > this.picRotate || PIC_MAX_ROTATE <= this.picRotate)
                         {
                             TGErrorMsg.ThrowErrMsg(TGErrorMsg.TG_INVALID_VALUE);
                         }
                     }
 
-                    type = XmlUtil.GetElementText(objPic, "margin");
-                    if (!string.IsNullOrEmpty(type))
+                    text = XmlUtil.GetElementText(objPic, "margin");
+                    if (!string.IsNullOrEmpty(text))
                     {
                         // The margin is given as "left,right,top,bottom"; any other number of
                         // parts is rejected.
-                        string[] margins = type.Split(',');
+                        string[] margins = text.Split(',');
                         if (4 != margins.Length)
                         {
                             TGErrorMsg.ThrowErrMsg(TGErrorMsg.TG_INVALID_VALUE);
@@ -157,10 +157,10 @@ namespace CaltaLio
                         }
                     }
 
-                    type = XmlUtil.GetElementText(objPic, "isToGray");
-                    if (!string.IsNullOrEmpty(type))
+                    text = XmlUtil.GetElementText(objPic, "isToGray");
+                    if (!string.IsNullOrEmpty(text))
                     {
-                        this.picIsToGray = Convert.ToInt32(type);
+                        this.picIsToGray = Convert.ToInt32(text);
                         if (0 != picIsToGray
                             && 1 != picIsToGray)
                         {

@@ -150,9 +150,9 @@ namespace CaltaLio
                         {
                             reader = new PdfReader(bt);
                         }
-                        catch (Exception ex_1)
+                        catch (Exception retryEx)
                         {
-                            err = TGErrorMsg.GetErrorMsg(ex_1);
+                            err = TGErrorMsg.GetErrorMsg(retryEx);
                             reader = null;
                         }
                     }
@@ -186,9 +186,9 @@ namespace CaltaLio
                         {
                             reader = new PdfReader(filePath);
                         }
-                        catch (Exception ex_1)
+                        catch (Exception retryEx)
                         {
-                            err = TGErrorMsg.GetErrorMsg(ex_1);
+                            err = TGErrorMsg.GetErrorMsg(retryEx);
                             reader = null;
                         }
                     }
@@ -305,8 +305,8 @@ namespace CaltaLio
                         string strQFIndex = name.Substring(posQF + "_RMUL_".Length);
                         for (int iPos = 0; iPos < strQFIndex.Length; iPos++)
                         {
-                            string ch_1 = strQFIndex.Substring(iPos, 1);
-                            if (!strTmp.Contains(ch_1))
+                            string ch = strQFIndex.Substring(iPos, 1);
+                            if (!strTmp.Contains(ch))
                             {
                                 strQFIndex = strQFIndex.Substring(0, iPos);
                                 break;
@@ -988,9 +988,9 @@ namespace CaltaLio
                         }
                     }
                 }
-                catch (Exception _ex_0)
+                catch (Exception ex)
                 {
-                    tgLog.logWrite(_ex_0);
+                    tgLog.logWrite(ex);
                 }
                 //1.按配置整理文档
                 if (1 == TGConfig.IsFormartPDF)
@@ -2130,8 +2130,8 @@ namespace CaltaLio
                         int itemIndex = -1;
                         for (Int32 bIndex = 0; bIndex < bookmarkList.Count; bIndex++)
                         {
-                            Dictionary<string, object> bookmarkItem_1 = bookmarkList[bIndex];
-                            if (bookmarkItem_1["Title"].ToString().CompareTo(bookmarkObj["Title"].ToString()) == 0)
+                            Dictionary<string, object> existingBookmark = bookmarkList[bIndex];
+                            if (existingBookmark["Title"].ToString().CompareTo(bookmarkObj["Title"].ToString()) == 0)
                             {
                                 itemIndex = bIndex;
                                 break;

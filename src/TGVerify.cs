@@ -95,32 +95,32 @@ namespace CaltaLio
             // the method OID. A structure that doesn't match throws on a cast and ends in the
             // catch below.
             Asn1InputStream stream = new Asn1InputStream(signedValue);
-            Asn1Sequence seqDers = null;
+            Asn1Sequence sesSignature = null;
             try
             {
-                seqDers = (Asn1Sequence)stream.ReadObject();
+                sesSignature = (Asn1Sequence)stream.ReadObject();
 
-                Asn1Sequence certsDers = (Asn1Sequence)seqDers[0];
-                Asn1Sequence certsInfos = (Asn1Sequence)certsDers[1];
+                Asn1Sequence tbsSign = (Asn1Sequence)sesSignature[0];
+                Asn1Sequence sealSequence = (Asn1Sequence)tbsSign[1];
                 Asn1Object signDate = null;
                 // Four or more outer elements select the newer layout. There the time is a
                 // GeneralizedTime, the method OID sits at outer index 2 and the signature at index
                 // 3. Otherwise the time is a BIT STRING of text, the OID is inner element 6 and
                 // the signature is outer element 1.
-                isV5 = 4 <= seqDers.Count;
+                isV5 = 4 <= sesSignature.Count;
                 if (isV5)
                 {
-                    signDate = (DerGeneralizedTime)certsDers[2];
+                    signDate = (DerGeneralizedTime)tbsSign[2];
                 }
                 else
                 {
-                    signDate = (DerBitString)certsDers[2];
+                    signDate = (DerBitString)tbsSign[2];
                 }
 
-                DerBitString orignSigndigest = (DerBitString)certsDers[3];
-                DerIA5String docIdentify = (DerIA5String)certsDers[4];
-                DerObjectIdentifier signMethodArrayDer = isV5 ? (DerObjectIdentifier)seqDers[2] : (DerObjectIdentifier)certsDers[6];
-                DerInteger version = (DerInteger)certsDers[0];
+                DerBitString orignSigndigest = (DerBitString)tbsSign[3];
+                DerIA5String docIdentify = (DerIA5String)tbsSign[4];
+                DerObjectIdentifier signMethodOid = isV5 ? (DerObjectIdentifier)sesSignature[2] : (DerObjectIdentifier)tbsSign[6];
+                DerInteger version = (DerInteger)tbsSign[0];
 
                 // signInfo grows element by element. If a later step throws, the elements added so
                 // far are still included in the returned XML.
@@ -147,7 +147,7 @@ namespace CaltaLio
 
                 // The one OID string serves as both digest and encryption name, so GenSignMethod
                 // produces "<digest>With<algorithm>" from a single combined identifier.
-                string signMethodStr = TGUtils.GenSignMethod(signMethodArrayDer.Id, signMethodArrayDer.Id);
+                string signMethodStr = TGUtils.GenSignMethod(signMethodOid.Id, signMethodOid.Id);
 
                 signInfo += (XmlUtil.GenNodeStr("SignMethod", signMethodStr));
 
@@ -156,7 +156,7 @@ namespace CaltaLio
                 if (isV5)
                 {
                     signInfo += (XmlUtil.GenNodeStr("SignTime", TGUtils.FormartDerGeneralizedTime((DerGeneralizedTime)signDate)));
-                    signValue = (DerBitString)seqDers[3];
+                    signValue = (DerBitString)sesSignature[3];
                 }
                 else
                 {
@@ -177,7 +177,7 @@ namespace CaltaLio
                         signInfo += XmlUtil.GenNodeStr("SignTime", dateG.ToDateTime().ToLocalTime().ToString(TGUtils.DataTimeFormart));
                     }
 
-                    signValue = (DerBitString)seqDers[1];
+                    signValue = (DerBitString)sesSignature[1];
                 }
 
                 signInfo += (XmlUtil.GenNodeStr("SignatureValue", BitConverter.ToString(signValue.GetBytes()).Replace("-", string.Empty)));
@@ -185,15 +185,15 @@ namespace CaltaLio
                 // The seal element is re-encoded and loaded into SESeal only to add its details to
                 // the XML. The native call below receives its own DER encoding separately.
                 CaltaLio.seal.SESeal seal = new CaltaLio.seal.SESeal();
-                seal.LoadByAsn1(certsInfos.GetEncoded());
+                seal.LoadByAsn1(sealSequence.GetEncoded());
                 signInfo += seal.GetXMLStr(false);
 
                 // These are the raw inputs to OES_Verify: the seal element's DER bytes, the
                 // document property's unconverted octets, the OID as UTF-8 text, and the time
                 // value.
-                byte[] certList = certsInfos.GetDerEncoded();
+                byte[] sealData = sealSequence.GetDerEncoded();
                 byte[] docProperty = docIdentify.GetOctets();
-                byte[] signMethod = Encoding.UTF8.GetBytes(signMethodArrayDer.Id);
+                byte[] signMethod = Encoding.UTF8.GetBytes(signMethodOid.Id);
                 // The newer layout passes the complete DER encoding of the GeneralizedTime, with
                 // tag and length. The older layout passes only the BIT STRING's content bytes.
                 byte[] signDateTime = isV5 ? signDate.GetDerEncoded() : ((DerBitString)signDate).GetBytes();
@@ -214,7 +214,7 @@ namespace CaltaLio
                     try
                     {
                         //验证正确返回0
-                        verifyRes = OES_Verify(certList, certList.Length, docProperty, docProperty.Length, srcDigest, srcDigest.Length, signMethod, signMethod.Length, signDateTime, signDateTime.Length, signedValue, signedValue.Length, iOnline);
+                        verifyRes = OES_Verify(sealData, sealData.Length, docProperty, docProperty.Length, srcDigest, srcDigest.Length, signMethod, signMethod.Length, signDateTime, signDateTime.Length, signedValue, signedValue.Length, iOnline);
                         if (verifyRes != 0)
                         {
                             // A 4096-byte buffer receives the message. The whole buffer is then
