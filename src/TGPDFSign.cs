@@ -433,7 +433,7 @@ namespace CaltaLio
                 }
 
                 SESeal sesObj = new SESeal();
-                if (!sesObj.LoatByXML(sealXmlString, null))
+                if (!sesObj.LoadByXML(sealXmlString, null))
                 {
                     TGErrorMsg.ThrowErrMsg(TGErrorMsg.TG_READ_SEAL_ERR);
                 }

@@ -250,7 +250,7 @@ namespace CaltaLio
                 sealData = new SESeal();
                 if (!isGuoBanSeal)
                 {
-                    isGaoTongSeal = sealData.LoatByXML(resultStr, null);
+                    isGaoTongSeal = sealData.LoadByXML(resultStr, null);
                 }
                 if (!isGaoTongSeal || isGuoBanSeal)
                 {
@@ -375,7 +375,7 @@ namespace CaltaLio
                     signListItem.sealData = new SESeal();
                     if (!isGuoBanSeal)
                     {
-                        isGaoTongSeal = signListItem.sealData.LoatByXML(resultStr, waterMark);
+                        isGaoTongSeal = signListItem.sealData.LoadByXML(resultStr, waterMark);
                     }
                     if (!isGaoTongSeal || isGuoBanSeal)
                     {

@@ -30,12 +30,12 @@ namespace CaltaLio.seal
 
         public string GetXMLStr()
         {
-            string t = "";
-            t = t + XmlUtil.GenNodeStr(Key_Type, this.type);
-            t = t + XmlUtil.GenNodeStr(Key_Data, this.data);
-            t = t + XmlUtil.GenNodeStr(Key_Width, this.width);
-            t = t + XmlUtil.GenNodeStr(Key_Height, this.height);
-            return XmlUtil.GenNodeStr(Key_PictrueInfo, t, false);
+            string xml = "";
+            xml = xml + XmlUtil.GenNodeStr(Key_Type, this.type);
+            xml = xml + XmlUtil.GenNodeStr(Key_Data, this.data);
+            xml = xml + XmlUtil.GenNodeStr(Key_Width, this.width);
+            xml = xml + XmlUtil.GenNodeStr(Key_Height, this.height);
+            return XmlUtil.GenNodeStr(Key_PictrueInfo, xml, false);
         }
 
         public string Data
@@ -93,7 +93,7 @@ namespace CaltaLio.seal
 
         public bool LoadByXML(XmlElement sealInfo, XmlElement wmEle)
         {
-            bool flag = true;
+            bool isOk = true;
             try
             {
                 XmlElement element = null;
@@ -130,20 +130,20 @@ namespace CaltaLio.seal
                 if (wmEle != null)
                 {
                     this.wm = new SES_WaterMark();
-                    flag = this.wm.LoadByXML(wmEle);
+                    isOk = this.wm.LoadByXML(wmEle);
                 }
             }
             catch (Exception exception)
             {
                 tgLog.logWrite(exception);
-                flag = false;
+                isOk = false;
             }
-            return flag;
+            return isOk;
         }
 
         public bool LoadByAsn1(Asn1Sequence asn1PictrueInfo)
         {
-            bool flag = true;
+            bool isOk = true;
             try
             {
                 DerIA5String typeString = (DerIA5String) asn1PictrueInfo[0];
@@ -160,9 +160,9 @@ namespace CaltaLio.seal
             catch (Exception exception)
             {
                 tgLog.logWrite(exception);
-                flag = false;
+                isOk = false;
             }
-            return flag;
+            return isOk;
         }
     }
 }

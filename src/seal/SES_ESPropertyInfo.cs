@@ -23,22 +23,22 @@ namespace CaltaLio.seal
 
         public string GetXMLStr()
         {
-            string t = "";
-            t = t + XmlUtil.GenNodeStr(Key_Type, this.type);
-            t = t + XmlUtil.GenNodeStr(Key_Name, this.name);
+            string xml = "";
+            xml = xml + XmlUtil.GenNodeStr(Key_Type, this.type);
+            xml = xml + XmlUtil.GenNodeStr(Key_Name, this.name);
             for (int i = 0; i < this.certlist.Count; i++)
             {
-                t = t + XmlUtil.GenNodeStr(Key_Cert, this.certlist[i]);
+                xml = xml + XmlUtil.GenNodeStr(Key_Cert, this.certlist[i]);
             }
-            t = t + XmlUtil.GenNodeStr(Key_CreateDate, this.createDate);
-            t = t + XmlUtil.GenNodeStr(Key_ValidStart, this.validStart);
-            t = t + XmlUtil.GenNodeStr(Key_ValidEnd, this.validEnd);
-            return XmlUtil.GenNodeStr(Key_PropertyInfo, t, false);
+            xml = xml + XmlUtil.GenNodeStr(Key_CreateDate, this.createDate);
+            xml = xml + XmlUtil.GenNodeStr(Key_ValidStart, this.validStart);
+            xml = xml + XmlUtil.GenNodeStr(Key_ValidEnd, this.validEnd);
+            return XmlUtil.GenNodeStr(Key_PropertyInfo, xml, false);
         }
 
         public bool LoadByXML(XmlElement sealInfo)
         {
-            bool flag = true;
+            bool isOk = true;
             try
             {
                 this.certlist.Clear();
@@ -81,14 +81,14 @@ namespace CaltaLio.seal
             catch (Exception exception)
             {
                 tgLog.logWrite(exception);
-                flag = false;
+                isOk = false;
             }
-            return flag;
+            return isOk;
         }
 
         public bool LoadByAsn1(Asn1Sequence asn1PropertyInfo, bool isGuoBanSeal = false)
         {
-            bool flag = true;
+            bool isOk = true;
             try
             {
                 this.certlist.Clear();
@@ -125,9 +125,9 @@ namespace CaltaLio.seal
             catch (Exception exception)
             {
                 tgLog.logWrite(exception);
-                flag = false;
+                isOk = false;
             }
-            return flag;
+            return isOk;
         }
 
         public string Name

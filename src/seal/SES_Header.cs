@@ -18,17 +18,17 @@ namespace CaltaLio.seal
 
         public string GetXMLStr()
         {
-            string t = "";
-            t = t + XmlUtil.GenNodeStr(Key_ID, this.id);
-            t = t + XmlUtil.GenNodeStr(Key_Version, this.version);
-            t = t + XmlUtil.GenNodeStr(Key_Vid, this.vid);
-            t = t + XmlUtil.GenNodeStr(Key_Length, this.length);
-            return XmlUtil.GenNodeStr(Key_Header, t, false);
+            string xml = "";
+            xml = xml + XmlUtil.GenNodeStr(Key_ID, this.id);
+            xml = xml + XmlUtil.GenNodeStr(Key_Version, this.version);
+            xml = xml + XmlUtil.GenNodeStr(Key_Vid, this.vid);
+            xml = xml + XmlUtil.GenNodeStr(Key_Length, this.length);
+            return XmlUtil.GenNodeStr(Key_Header, xml, false);
         }
 
         public bool LoadByXML(XmlElement root)
         {
-            bool flag = true;
+            bool isOk = true;
             try
             {
                 string str = null;
@@ -64,14 +64,14 @@ namespace CaltaLio.seal
             catch (Exception exception)
             {
                 tgLog.logWrite(exception);
-                flag = false;
+                isOk = false;
             }
-            return flag;
+            return isOk;
         }
 
         public bool LoadByAsn1(Asn1Sequence asn1SealInfo)
         {
-            bool flag = true;
+            bool isOk = true;
             try
             {
                 Asn1Sequence sequence = (Asn1Sequence) asn1SealInfo[0];
@@ -85,9 +85,9 @@ namespace CaltaLio.seal
             catch (Exception exception)
             {
                 tgLog.logWrite(exception);
-                flag = false;
+                isOk = false;
             }
-            return flag;
+            return isOk;
         }
     }
 }

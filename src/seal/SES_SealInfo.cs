@@ -15,11 +15,11 @@ namespace CaltaLio.seal
 
         public string GetXMLStr()
         {
-            string t = "";
-            t = t + XmlUtil.GenNodeStr(Key_EsID, this.esID);
-            t = t + this.property.GetXMLStr();
-            t = t + this.picture.GetXMLStr();
-            return XmlUtil.GenNodeStr(Key_SealInfo, t, false);
+            string xml = "";
+            xml = xml + XmlUtil.GenNodeStr(Key_EsID, this.esID);
+            xml = xml + this.property.GetXMLStr();
+            xml = xml + this.picture.GetXMLStr();
+            return XmlUtil.GenNodeStr(Key_SealInfo, xml, false);
         }
 
         public SES_ESPictrueInfo Picture
@@ -40,7 +40,7 @@ namespace CaltaLio.seal
 
         public bool LoadByXML(XmlElement root, XmlElement wmEle)
         {
-            bool flag = true;
+            bool isOk = true;
             try
             {
                 XmlElement element = null;
@@ -68,14 +68,14 @@ namespace CaltaLio.seal
             catch (Exception exception)
             {
                 tgLog.logWrite(exception);
-                flag = false;
+                isOk = false;
             }
-            return flag;
+            return isOk;
         }
 
         public bool LoadByAsn1(Asn1Sequence asn1SealInfo, bool isGuoBanSeal = false)
         {
-            bool flag = true;
+            bool isOk = true;
             try
             {
                 DerIA5String esIDString = (DerIA5String) asn1SealInfo[1];
@@ -94,9 +94,9 @@ namespace CaltaLio.seal
             catch (Exception exception)
             {
                 tgLog.logWrite(exception);
-                flag = false;
+                isOk = false;
             }
-            return flag;
+            return isOk;
         }
     }
 }

@@ -16,16 +16,16 @@ namespace CaltaLio.seal
 
         public string GetXMLStr()
         {
-            string t = "";
-            t = t + XmlUtil.GenNodeStr(Key_Cert, this.cert);
-            t = t + XmlUtil.GenNodeStr(Key_SignatureAlgorithm, this.signatureAlgorithm);
-            t = t + XmlUtil.GenNodeStr(Key_SignData, this.signData);
-            return XmlUtil.GenNodeStr(Key_SignInfo, t, false);
+            string xml = "";
+            xml = xml + XmlUtil.GenNodeStr(Key_Cert, this.cert);
+            xml = xml + XmlUtil.GenNodeStr(Key_SignatureAlgorithm, this.signatureAlgorithm);
+            xml = xml + XmlUtil.GenNodeStr(Key_SignData, this.signData);
+            return XmlUtil.GenNodeStr(Key_SignInfo, xml, false);
         }
 
         public bool LoadByXML(XmlElement root)
         {
-            bool flag = true;
+            bool isOk = true;
             try
             {
                 XmlElement element = null;
@@ -57,14 +57,14 @@ namespace CaltaLio.seal
             catch (Exception exception)
             {
                 tgLog.logWrite(exception);
-                flag = false;
+                isOk = false;
             }
-            return flag;
+            return isOk;
         }
 
         public bool LoadByAsn1(Asn1Sequence asn1SignInfo, bool isGuoBanSeal = false)
         {
-            bool flag = true;
+            bool isOk = true;
             try
             {
                 int offset = 0;
@@ -82,9 +82,9 @@ namespace CaltaLio.seal
             catch (Exception exception)
             {
                 tgLog.logWrite(exception);
-                flag = false;
+                isOk = false;
             }
-            return flag;
+            return isOk;
         }
     }
 }

@@ -119,23 +119,23 @@ namespace CaltaLio.seal
 
         public string GetWaterMarkInfo()
         {
-            string t = "";
+            string xml = "";
             if (this.isUseWM)
             {
-                t = t + XmlUtil.GenNodeStr(Key_Type, this.type);
-                t = t + XmlUtil.GenNodeStr(Key_Content, this.content);
-                t = t + XmlUtil.GenNodeStr(Key_ImgPath, this.imgPath);
-                t = t + XmlUtil.GenNodeStr(Key_Red, this.red);
-                t = t + XmlUtil.GenNodeStr(Key_Green, this.green);
-                t = t + XmlUtil.GenNodeStr(Key_Blue, this.blue);
-                t = t + XmlUtil.GenNodeStr(Key_WmOpacity, this.wmOpacity);
+                xml = xml + XmlUtil.GenNodeStr(Key_Type, this.type);
+                xml = xml + XmlUtil.GenNodeStr(Key_Content, this.content);
+                xml = xml + XmlUtil.GenNodeStr(Key_ImgPath, this.imgPath);
+                xml = xml + XmlUtil.GenNodeStr(Key_Red, this.red);
+                xml = xml + XmlUtil.GenNodeStr(Key_Green, this.green);
+                xml = xml + XmlUtil.GenNodeStr(Key_Blue, this.blue);
+                xml = xml + XmlUtil.GenNodeStr(Key_WmOpacity, this.wmOpacity);
             }
-            return t;
+            return xml;
         }
 
         public bool LoadByXML(XmlElement wmEle)
         {
-            bool flag = true;
+            bool isOk = true;
             try
             {
                 this.isUseWM = false;
@@ -214,10 +214,10 @@ namespace CaltaLio.seal
             catch (Exception exception)
             {
                 tgLog.logWrite(exception);
-                flag = false;
+                isOk = false;
             }
-            this.isUseWM = flag;
-            return flag;
+            this.isUseWM = isOk;
+            return isOk;
         }
     }
 }

@@ -33,9 +33,9 @@ namespace CaltaLio.seal
             return s;
         }
 
-        public bool LoatByXML(string sealData, XmlElement wmEle)
+        public bool LoadByXML(string sealData, XmlElement wmEle)
         {
-            bool flag = true;
+            bool isOk = true;
             try
             {
                 byte[] bytes = Convert.FromBase64String(sealData);
@@ -60,14 +60,14 @@ namespace CaltaLio.seal
             catch (Exception exception)
             {
                 tgLog.logWrite(exception);
-                flag = false;
+                isOk = false;
             }
-            return flag;
+            return isOk;
         }
 
         public bool LoadByAsn1(byte[] sealData)
         {
-            bool flag = true;
+            bool isOk = true;
             try
             {
                 Asn1InputStream asn1Inp = new Asn1InputStream(sealData);
@@ -102,9 +102,9 @@ namespace CaltaLio.seal
             catch (Exception exception)
             {
                 tgLog.logWrite(exception);
-                flag = false;
+                isOk = false;
             }
-            return flag;
+            return isOk;
         }
 
         public string Data
